@@ -1546,6 +1546,26 @@ namespace ShipwrightAndTransport
             page.TowMap(Ports.ByName(tow.from), new Vector3(tow.atX, 0f, tow.atZ), Ports.ByName(tow.to), progress, BoardPage.TripMapPlace, 0.6f);
         }
 
+        // A click on a shipyard's documents ends a plate preview; with a ship in the yard's area
+        // the game admits it as before, and otherwise the board opens in place of the game's click.
+        [HarmonyPatch(typeof(ShipyardDocuments), "OnActivate")]
+        internal static class DocumentsClickPatch
+        {
+            private static bool Prefix(ShipyardDocuments __instance)
+            {
+                if (Board.ResumeFromPreview(__instance))
+                {
+                    return false;
+                }
+                if (__instance.shipyard != null && Shipyards.BoatsInArea(__instance.shipyard).Count > 0)
+                {
+                    return true;
+                }
+                Board.Open(__instance);
+                return !Board.IsOpen;
+            }
+        }
+
         // The board follows the vanilla mission page when it closes.
         [HarmonyPatch(typeof(MissionListUI), "DisablePortMissionUI")]
         internal static class VanillaClosePatch

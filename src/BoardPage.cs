@@ -48,7 +48,7 @@ namespace ShipwrightAndTransport {
         }
 
         /// <summary>Clones a text template onto the page.</summary>
-        internal TextMesh Text(GameObject proto, string text, Vector3 position, Vector3 scale, int anchor, int alignment) {
+        internal TextMesh Text(GameObject proto, string text, Vector3 position, Vector3 scale, int anchor, int alignment = AlignLeft) {
             GameObject gameObject = UnityEngine.Object.Instantiate(proto, parts.PageRoot, false);
             gameObject.transform.localPosition = position;
             gameObject.transform.localScale = scale;
@@ -61,7 +61,7 @@ namespace ShipwrightAndTransport {
             return mesh;
         }
 
-        internal TextMesh Title(string text, bool hint) { return Text(parts.Title, text, hint ? TitleHint : TitlePlain, TitleScale, AnchorMiddleCenter, AlignCenter); }
+        internal TextMesh Title(string text, bool hint = false) { return Text(parts.Title, text, hint ? TitleHint : TitlePlain, TitleScale, AnchorMiddleCenter, AlignCenter); }
         internal TextMesh Hint(string text) { return Text(parts.Label, text, HintPosition, new Vector3(0.0068f, 0.0085f, 0.0085f), AnchorMiddleCenter, AlignCenter); }
 
         /// <summary>A value block with its label and an optional small note beneath it.</summary>

@@ -42,7 +42,7 @@ namespace ShipwrightAndTransport
         /// <summary>
         /// The ship's name by its hull index, else by its saved object's name, else "Ship".
         /// </summary>
-        internal static string Name(int index, string objectName)
+        internal static string Name(int index, string objectName = null)
         {
             string clean = Clean(objectName);
 

@@ -978,7 +978,8 @@ namespace ShipwrightAndTransport
             }
 
             // Let its inventory start unpacking and refresh the horizon once
-            // the slide is over.
+            // the slide is over; its crated items go back into their crates.
+            CrateTakeOut.TakingOut(record.saveIndex);
             Plugin.Instance.StartCoroutine(UnpackAfterSlide(boat));
         }
 

@@ -11,7 +11,7 @@ namespace ShipwrightAndTransport
         // How many moves are running now.
         internal static int Running;
 
-        internal static IEnumerator Move(PurchasableBoat boat, Vector3 position, Quaternion rotation, bool near)
+        internal static IEnumerator Move(PurchasableBoat boat, Vector3 position, Quaternion rotation, bool near = false)
         {
             // Counted from the first step of the iterator, not from the call.
             Running++;

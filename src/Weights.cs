@@ -69,7 +69,7 @@ namespace ShipwrightAndTransport
 
         // The cargo's weight: the items parented to the boat in the scene and the
         // items cached aboard it, each with whatever it holds.
-        internal static float CargoPounds(int index, BoatLocalItems cache)
+        internal static float CargoPounds(int index, BoatLocalItems cache = null)
         {
             double kg = 0;
             var aboard = SaveLoadManager.instance ? SaveLoadManager.instance.GetCurrentPrefabs() : null;

@@ -19,7 +19,7 @@ namespace ShipwrightAndTransport.Compat
             if (!resolved)
             {
                 resolved = true;
-                if (Mods.Installed("pr0skynesis.dinghies"))
+                if (Mods.Installed(Mods.DinghiesGuid))
                 {
                     var davits = Mods.TypeNamed("DinghiesScripts.Davits");
                     // nameof supplies the names of these two fields, which must match the fields

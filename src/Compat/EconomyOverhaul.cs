@@ -141,7 +141,7 @@ namespace ShipwrightAndTransport.Compat
             if (resolved) return;
             resolved = true;
             // Without the mod every query stays null, and every public call gives its fallback.
-            if (!Mods.Installed("DogEggz.EconomyOverhaul")) return;
+            if (!Mods.Installed(Mods.EconomyOverhaulGuid)) return;
             isRented = Mods.StaticBool("EconomyOverhaul.Rentals", "IsIndex");
             isPledged = Mods.StaticBool("EconomyOverhaul.Bottomry", "Pledged");
             isFinanced = Mods.StaticBool("EconomyOverhaul.Loans", "Financed");
@@ -172,7 +172,7 @@ namespace ShipwrightAndTransport.Compat
         // A postfix on the result of EconomyOverhaul's Pledges.OwnShips covers every caller at once.
         internal static void PatchOwnShips(Harmony harmony)
         {
-            if (!Mods.Installed("DogEggz.EconomyOverhaul")) return;
+            if (!Mods.Installed(Mods.EconomyOverhaulGuid)) return;
             var pledges = Mods.TypeNamed("EconomyOverhaul.Pledges");
             var ownShips = pledges != null
                 ? AccessTools.Method(pledges, "OwnShips", Type.EmptyTypes) : null;

@@ -1,0 +1,124 @@
+// The start: does the loader's and the game's part. Builds the stand-in world, loads the plug-ins from
+// BepInEx/plugins beside this program, starts the game as a loaded save would, then plays the player's
+// actions read from standard input, one a line.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+static class Program
+{
+    static int Main(string[] args)
+    {
+        string root = "run", mods = "";
+        for (int i = 0; i + 1 < args.Length; i += 2)
+            if (args[i] == "--root") root = args[i + 1];
+            else if (args[i] == "--mods") mods = args[i + 1];
+            else { Console.Error.WriteLine("usage: Example [--mods all|Name1,Name2] [--root DIR]"); return 2; }
+
+        var plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
+        var others = Directory.GetDirectories(plugins).Select(Path.GetFileName).Where(n => n != "ShipwrightAndTransport").ToList();
+        var chosen = mods == "all" ? others : mods.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(m => m.Trim()).ToList();
+        foreach (var m in chosen.Where(m => !others.Contains(m)))
+        {
+            Console.Error.WriteLine("no such mod stand-in: " + m + " (there are: " + string.Join(", ", others) + ")");
+            return 2;
+        }
+
+        World.SaveFile = Path.Combine(Path.GetFullPath(root), "saves", "slot0.save");
+        World.Build();
+        Chainloader.Start(root, new[] { "ShipwrightAndTransport" }.Concat(chosen).Select(n => Path.Combine(plugins, n)).ToArray());
+        World.Start();
+        EngineLoop.Run(1f);
+
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space), rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            try { Act(verb, rest); }
+            catch (Exception e) { Console.WriteLine("! " + e.Message); }
+        }
+        return 0;
+    }
+
+    static void Act(string verb, string rest)
+    {
+        switch (verb)
+        {
+            case "click":
+                if (!World.Click(rest)) Console.WriteLine("! nothing to click at " + rest);
+                EngineLoop.Frame();
+                break;
+            case "key":
+                EngineLoop.SetKeys(rest.Split('+').Select(Key), "");
+                EngineLoop.Frame();
+                break;
+            case "type":
+                TypeText(rest);
+                break;
+            case "goto":
+                var xyz = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                float[] at = xyz.Length == 3 && xyz.All(s => float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                    ? xyz.Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray() : null;
+                if (at != null) World.Walk(new Vector3(at[0], at[1], at[2]));
+                else if (!World.WalkTo(rest)) Console.WriteLine("! nothing at " + rest);
+                EngineLoop.Frame();
+                break;
+            case "wait": EngineLoop.Run(Number(rest)); break;
+            case "sleep": World.Sleep(Number(rest)); break;
+            case "save": World.Save(); break;
+            case "load": World.Load(); break;
+            case "newgame": World.NewGame(); break;
+            case "screen": Screen(); break;
+            default: Console.WriteLine("! unknown action: " + verb); break;
+        }
+    }
+
+    static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+    static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name.Trim(), true);
+
+    // One frame per character; \n is Enter, \e Escape, \b Backspace.
+    static void TypeText(string text)
+    {
+        for (int i = 0; i < text.Length; i++)
+        {
+            char c = text[i];
+            if (c == '\\' && i + 1 < text.Length)
+            {
+                char e = text[++i];
+                c = e == 'n' ? '\n' : e == 'e' ? '\x1b' : e == 'b' ? '\b' : e;
+            }
+            var keys = new List<KeyCode>();
+            if (c == '\n') keys.Add(KeyCode.Return);
+            else if (c == '\x1b') keys.Add(KeyCode.Escape);
+            else if (c == '\b') keys.Add(KeyCode.Backspace);
+            else if (c == ' ') keys.Add(KeyCode.Space);
+            else if (char.IsDigit(c)) keys.Add(KeyCode.Alpha0 + (c - '0'));
+            else if (c >= 'a' && c <= 'z' || c >= 'A' && c <= 'Z') keys.Add(KeyCode.A + (char.ToLowerInvariant(c) - 'a'));
+            if (char.IsUpper(c)) keys.Add(KeyCode.LeftShift);
+            EngineLoop.SetKeys(keys, c == '\x1b' ? "" : c.ToString());
+            EngineLoop.Frame();
+        }
+    }
+
+    // What the player reads, and what there is to click on the open board or menu.
+    static void Screen()
+    {
+        Console.Write(World.Screen());
+        foreach (var path in new[] { "mission board/Shipwright board", "shipyard UI/UI" })
+        {
+            var open = World.Find(path);
+            if (!open || !open.activeInHierarchy) continue;
+            foreach (var button in open.GetComponentsInChildren<GoPointerButton>())
+                if (button.enabled) Console.WriteLine("[click] " + World.Path(button.transform));
+        }
+    }
+}
