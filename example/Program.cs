@@ -53,7 +53,9 @@ static class Program
         switch (verb)
         {
             case "click":
-                if (!World.Click(rest)) Console.WriteLine("! nothing to click at " + rest);
+                var labelled = Clickables().FirstOrDefault(b => Label(b) == rest.Replace("\\n", "\n"));
+                if (labelled) labelled.OnActivate();
+                else if (!World.Click(rest)) Console.WriteLine("! nothing to click at " + rest);
                 EngineLoop.Frame();
                 break;
             case "key":
@@ -109,16 +111,29 @@ static class Program
         }
     }
 
-    // What the player reads, and what there is to click on the open board or menu.
+    // What the player reads, and what there is to click on the open board or menu, by path or by its label.
     static void Screen()
     {
         Console.Write(World.Screen());
+        foreach (var button in Clickables())
+            Console.WriteLine("[click] " + World.Path(button.transform) + (Label(button) != null ? "  = " + Label(button).Replace("\n", "\\n") : ""));
+    }
+
+    static IEnumerable<GoPointerButton> Clickables()
+    {
         foreach (var path in new[] { "mission board/Shipwright board", "shipyard UI/UI" })
         {
             var open = World.Find(path);
             if (!open || !open.activeInHierarchy) continue;
             foreach (var button in open.GetComponentsInChildren<GoPointerButton>())
-                if (button.enabled) Console.WriteLine("[click] " + World.Path(button.transform));
+                if (button.enabled) yield return button;
         }
+    }
+
+    // The text a button shows: its own, or its row's.
+    static string Label(GoPointerButton button)
+    {
+        var text = button.GetComponentInChildren<TextMesh>(true) ?? button.transform.parent?.Find("text")?.GetComponent<TextMesh>();
+        return text ? text.text : null;
     }
 }
