@@ -122,7 +122,7 @@ public class InventoryHotkeys : MonoBehaviour
     private void Update()
     {
         for (int i = 0; i < 9; i++)
-            if (GameInput.GetKeyDown(KeyCode.Alpha1 + i)) currentSlot = i;
+            if (GameInput.GetKeyDown(KeyCode.Alpha1 + i)) { currentSlot = i; Debug.Log("[hotbar slot " + (i + 1) + "]"); }
     }
 }
 
