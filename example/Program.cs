@@ -78,6 +78,7 @@ static class Program
             case "save": World.Save(); break;
             case "load": World.Load(); break;
             case "newgame": World.NewGame(); break;
+            case "rescue": Recovery.instance.RecoverPlayer(); EngineLoop.Frame(); break;
             case "screen": Screen(); break;
             default: Console.WriteLine("! unknown action: " + verb); break;
         }
