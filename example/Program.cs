@@ -73,6 +73,12 @@ static class Program
                 else if (!World.WalkTo(rest)) Console.WriteLine("! nothing at " + rest);
                 EngineLoop.Frame();
                 break;
+            case "give":
+                var g = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (!World.Give(g[0], new Vector3(Number(g[1]), Number(g[2]), Number(g[3])))) Console.WriteLine("! no such good: " + g[0]);
+                EngineLoop.Frame();
+                break;
+            case "sink": World.Find(rest).GetComponent<BoatDamage>().sunk = true; break;
             case "wait": EngineLoop.Run(Number(rest)); break;
             case "sleep": World.Sleep(Number(rest)); break;
             case "save": World.Save(); break;
