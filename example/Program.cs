@@ -117,6 +117,32 @@ static class Program
         Console.Write(World.Screen());
         foreach (var button in Clickables())
             Console.WriteLine("[click] " + World.Path(button.transform) + (Label(button) != null ? "  = " + Label(button).Replace("\n", "\\n") : ""));
+        Plates();
+    }
+
+    // The name plates in sight: the board's picture (while its print is held), the life-size plate and the
+    // plate items (prefabs 650-655), with where their face's ink lies over the bare face wood (pixels from the top left).
+    static void Plates()
+    {
+        foreach (var r in UnityEngine.Object.FindObjectsOfType<MeshRenderer>())
+        {
+            var prefab = r.GetComponent<SaveablePrefab>();
+            if (r.sharedMaterial && r.sharedMaterial.mainTexture is RenderTexture print && print.IsCreated())
+                Console.WriteLine("[picture] " + World.Path(r.transform));
+            if (r.name != "Shipwright plate preview" && !(prefab && prefab.prefabIndex >= 650 && prefab.prefabIndex <= 655)) continue;
+            var face = r.sharedMaterials.Select(m => m ? m.mainTexture as Texture2D : null).FirstOrDefault(t => t && t.name.EndsWith(" name plate face"));
+            var wood = face ? Resources.FindObjectsOfTypeAll<Texture2D>().FirstOrDefault(t => t.name == face.name.Replace(" name plate face", "-face-wood")) : null;
+            string ink = "bare";
+            if (wood)
+            {
+                Color32[] a = face.GetPixels32(), b = wood.GetPixels32();
+                var at = Enumerable.Range(0, a.Length).Where(i => a[i].r != b[i].r || a[i].g != b[i].g || a[i].b != b[i].b).ToList();
+                if (at.Count > 0)
+                    ink = "inked at x " + at.Min(i => i % face.width) + ".." + at.Max(i => i % face.width) + ", y " + (face.height - 1 - at.Max(i => i / face.width))
+                        + ".." + (face.height - 1 - at.Min(i => i / face.width)) + " of " + face.width + "x" + face.height;
+            }
+            Console.WriteLine("[plate] " + World.Path(r.transform) + ": face " + ink);
+        }
     }
 
     static IEnumerable<GoPointerButton> Clickables()
