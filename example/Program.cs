@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using UnityEngine;
 
@@ -13,11 +14,12 @@ static class Program
 {
     static int Main(string[] args)
     {
-        string root = "run", mods = "";
+        string root = "run", mods = "", onLoad = null;
         for (int i = 0; i + 1 < args.Length; i += 2)
             if (args[i] == "--root") root = args[i + 1];
             else if (args[i] == "--mods") mods = args[i + 1];
-            else { Console.Error.WriteLine("usage: Example [--mods all|Name1,Name2] [--root DIR]"); return 2; }
+            else if (args[i] == "--on-load") onLoad = args[i + 1];
+            else { Console.Error.WriteLine("usage: Example [--mods all|Name1,Name2] [--root DIR] [--on-load \"Type.Method args; ...\"]"); return 2; }
 
         var plugins = Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
         var others = Directory.GetDirectories(plugins).Select(Path.GetFileName).Where(n => n != "ShipwrightAndTransport").ToList();
@@ -30,6 +32,12 @@ static class Program
 
         World.SaveFile = Path.Combine(Path.GetFullPath(root), "saves", "slot0.save");
         World.Build();
+        // Mod calls made as each scene loads, before the plug-ins' own handlers (e.g. parts put on hulls before
+        // the templates are captured).
+        if (onLoad != null) UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
+        {
+            foreach (var call in onLoad.Split(';', StringSplitOptions.RemoveEmptyEntries)) Mod(call.Trim());
+        };
         Chainloader.Start(root, new[] { "ShipwrightAndTransport" }.Concat(chosen).Select(n => Path.Combine(plugins, n)).ToArray());
         World.Start();
         EngineLoop.Run(1f);
@@ -79,8 +87,25 @@ static class Program
             case "load": World.Load(); break;
             case "newgame": World.NewGame(); break;
             case "screen": Screen(); break;
+            case "mod": Mod(rest); break;
             default: Console.WriteLine("! unknown action: " + verb); break;
         }
+    }
+
+    // The other mod acts: a public static method of a loaded mod stand-in, "Type.Method arg, arg" (a property's
+    // setter is set_Name); each argument is read as its parameter's type, a GameObject by its path.
+    static void Mod(string call)
+    {
+        int space = call.IndexOf(' '), dot = (space < 0 ? call : call.Substring(0, space)).LastIndexOf('.');
+        string[] args = space < 0 ? new string[0] : call.Substring(space + 1).Split(',').Select(a => a.Trim()).ToArray();
+        var type = dot < 0 ? null : AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(call.Substring(0, dot))).FirstOrDefault(t => t != null);
+        var method = type?.GetMethods(BindingFlags.Public | BindingFlags.Static)
+            .FirstOrDefault(m => m.Name == call.Substring(dot + 1, (space < 0 ? call.Length : space) - dot - 1) && m.GetParameters().Length == args.Length);
+        if (method == null) { Console.WriteLine("! no such mod call: " + call); return; }
+        var values = method.GetParameters().Select((p, i) => p.ParameterType == typeof(GameObject) ? World.Find(args[i])
+            : Convert.ChangeType(args[i], p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+        var result = method.Invoke(null, values);
+        if (method.ReturnType != typeof(void)) Console.WriteLine("= " + result);
     }
 
     static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);

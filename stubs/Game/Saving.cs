@@ -206,6 +206,14 @@ public class SaveLoadManager : MonoBehaviour
         GameState.currentlyLoading = false;
         GameState.playing = true;
         GameState.justStarted = true;
+        yield return EndStart();
+    }
+
+    // The game counts as just started for its first moments of play.
+    internal IEnumerator EndStart()
+    {
+        yield return new WaitForSeconds(0.5f);
+        GameState.justStarted = false;
     }
 }
 
@@ -370,5 +378,6 @@ public class StartMenu : MonoBehaviour
         GameState.currentlyLoading = false;
         GameState.playing = true;
         GameState.justStarted = true;
+        SaveLoadManager.instance.StartCoroutine(SaveLoadManager.instance.EndStart());
     }
 }

@@ -1,0 +1,46 @@
+using Xunit;
+
+namespace ShipwrightAndTransport.Tests
+{
+    public class ModTests
+    {
+        // The Dhow stored at Gold Rock City, which then opens its board.
+        const string StoreDhow = "click shifting world/Gold Rock City/shipyard/documents\nwait 2\nclick Store\\nship\nclick Store\nwait 3\n";
+        const string Days = "goto 0 1 -100\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\n";
+
+        // Job 17: a stored game ship (the Sanbuq, towed in empty) joins EconomyOverhaul's trade fleet for its fee,
+        // is off the ship list while it trades, and is back when its trader is dismissed.
+        [Fact]
+        public void AStoredShipTradesInTheFleetAndComesBackWhenDismissed()
+        {
+            var play = Play.Run(StoreDhow +
+                "click shifting world/Gold Rock City/shipyard/documents\nclick Sanbuq #1  -  at sea\nclick Transport\n" +
+                "click to Gold Rock City\nclick Send\nclick Confirm\n" + Days +
+                "goto 0 1 28\nclick shifting world/Gold Rock City/shipyard/documents\nclick Sanbuq #1\n" +
+                "click Add to trade fleet\nclick Add\nclick Confirm\nscreen\n" +
+                "goto 0 1 -100\nmod EconomyOverhaul.OfficeFleetApi.Dismiss 1\n" +
+                "goto 0 1 28\nclick shifting world/Gold Rock City/shipyard/documents\nscreen\n", "EconomyOverhaul");
+            Assert.Contains("joined the trade fleet from Gold Rock City as EconomyOverhaul's trader 1", play.Log);
+            Assert.DoesNotContain("text: Sanbuq", play.Screens[0]);
+            Assert.Contains("[purse] 48560,", play.Screens[0]);
+            Assert.Contains("Left the trade fleet, back on the ship list: Sanbuq #1", play.Log);
+            Assert.Contains("mission button (1)/text: Sanbuq #1", play.Screens[1]);
+        }
+
+        // Job 17: an office wharf stores for free; when its house is sold, its ships move to its main shipyard.
+        [Fact]
+        public void AWharfStoresFreeAndItsShipsMoveOnWhenItGoes()
+        {
+            var play = Play.Run(StoreDhow +
+                "click shifting world/Gold Rock City/shipyard/documents\nclick Dhow #1\nclick Transport\n" +
+                "click to Oasis\nclick Send\nclick Confirm\n" + Days +
+                "goto shifting world/Oasis/office wharf/documents\nclick shifting world/Oasis/office wharf/documents\nclick Dhow #1\nscreen\n" +
+                "mod EconomyOverhaul.OfficeWharfApi.Close Oasis\nwait 125\n" +
+                "goto 0 1 28\nclick shifting world/Gold Rock City/shipyard/documents\nscreen\n", "EconomyOverhaul");
+            Assert.Contains("Storage fee:\n  mission board/Shipwright board/mission_details_UI_bg/details UI/Shipwright page/text (destination)(Clone): Free", play.Screens[0].Replace("\r", ""));
+            Assert.Contains("The wharf at Oasis is gone: Dhow #1 moved to Gold Rock City", play.Log);
+            Assert.Contains("mission button/text: Dhow #1\n", play.Screens[1]);
+            Assert.Contains("Take out", play.Screens[1]);
+        }
+    }
+}
