@@ -42,5 +42,25 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("mission button/text: Dhow #1\n", play.Screens[1]);
             Assert.Contains("Take out", play.Screens[1]);
         }
+    
+
+        // Job 18: the sail maker open hides Store ship; a stowed dinghy refuses the store; Chronos is served only
+        // with OldChronian loaded.
+        [Fact]
+        public void OtherModsShapeStoringAndServing()
+        {
+            var play = Play.Run("mod SwappableStaysail.SailmakerSession.set_Active true\n" +
+                "click shifting world/Gold Rock City/shipyard/documents\nwait 2\nscreen\n" +
+                "mod SwappableStaysail.SailmakerSession.set_Active false\n" +
+                "mod DinghiesScripts.Davits.Stow shifting world/BOAT Dhow, shifting world/BOAT Sanbuq\nwait 1\nclick Store\\nship\nscreen\n" +
+                "goto shifting world/Chronos/shipyard/documents\nclick shifting world/Chronos/shipyard/documents\nscreen\n",
+                "Dinghies,SwappableStaysail,OldChronian");
+            Assert.DoesNotContain("Store / ship", play.Screens[0]);
+            Assert.Contains("Unhook the cutter first.", play.Screens[1]);
+            Assert.DoesNotContain("Stored Dhow", play.Log);
+            Assert.Contains("[board]", play.Screens[2]);
+            var without = Play.Run("goto shifting world/Chronos/shipyard/documents\nclick shifting world/Chronos/shipyard/documents\nscreen\n", "Dinghies");
+            Assert.DoesNotContain("[board]", without.Screens[0]);
+        }
     }
 }
