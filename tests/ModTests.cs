@@ -42,7 +42,6 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("mission button/text: Dhow #1\n", play.Screens[1]);
             Assert.Contains("Take out", play.Screens[1]);
         }
-    
 
         // Job 18: the sail maker open hides Store ship; a stowed dinghy refuses the store; Chronos is served only
         // with OldChronian loaded.
