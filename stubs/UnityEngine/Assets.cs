@@ -1,4 +1,6 @@
-// Stand-in for the Unity engine's AssetBundle, reading the stand-in's own JSON bundle format (see RULES: {"assets":[...]}).
+// Stand-in for the Unity engine's AssetBundle, reading the stand-in's own JSON bundle format:
+// {"assets":[...]}, one object an asset with its "type" (Mesh, Texture2D, Font, Material, GameObject) and "name";
+// a GameObject lists its "components" by full type name with their field values ("@NAME" for another asset) and its "children".
 using System;
 using System.Collections;
 using System.Collections.Generic;
