@@ -87,17 +87,6 @@ public static class World
         return true;
     }
 
-    // The player sails one of the ships to a place.
-    public static void Sail(int sceneIndex, Vector3 position)
-    {
-        var s = SaveLoadManager.instance ? SaveLoadManager.instance.GetObject(sceneIndex) : null;
-        if (!s) return;
-        s.gameObject.SetActive(true);
-        s.transform.position = position;
-        var body = s.GetComponent<Rigidbody>();
-        if (body) body.position = position;
-    }
-
     // The pointer on the clickable object at that hierarchy path.
     public static bool Click(string path)
     {
