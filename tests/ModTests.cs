@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace ShipwrightAndTransport.Tests
@@ -6,6 +7,7 @@ namespace ShipwrightAndTransport.Tests
     {
         // The Dhow stored at Gold Rock City, which then opens its board.
         const string StoreDhow = "click shifting world/Gold Rock City/shipyard/documents\nwait 2\nclick Store\\nship\nclick Store\nwait 3\n";
+        const string OrderAtAestrin = "goto shifting world/Fort Aestrin/shipyard/documents\nclick shifting world/Fort Aestrin/shipyard/documents\nclick order\n";
         const string Days = "goto 0 1 -100\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\n";
 
         // Job 17: a stored game ship (the Sanbuq, towed in empty) joins EconomyOverhaul's trade fleet for its fee,
@@ -60,6 +62,48 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("[board]", play.Screens[2]);
             var without = Play.Run("goto shifting world/Chronos/shipyard/documents\nclick shifting world/Chronos/shipyard/documents\nscreen\n", "Dinghies");
             Assert.DoesNotContain("[board]", without.Screens[0]);
+        }
+
+        // A root whose settings build ordered ships at once.
+        static string InstantShips()
+        {
+            string root = Directory.CreateTempSubdirectory("shipwright-").FullName;
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(root, "BepInEx", "config", "BriviLin.ShipwrightTransport.cfg"), "[Building]\nInstant ships = true\n");
+            return root;
+        }
+
+        // Job 17: seized ships are not the player's after the next load: the game's Sanbuq as EconomyOverhaul
+        // hands it back, a copy (an instant Cog, save index 1010) as the plug-in hands it back for it.
+        [Fact]
+        public void SeizedShipsAreHandedBackAfterALoad()
+        {
+            var play = Play.Run(OrderAtAestrin + "click Order\nclick Take out\nwait 5\nclick shipyard UI/UI/shipyard ui button exit\nwait 3\n" +
+                "mod EconomyOverhaul.Bottomry.Seize 20\nmod EconomyOverhaul.Bottomry.Seize 1010\nsave\nload\nwait 1\n" +
+                "goto shifting world/Fort Aestrin/shipyard/documents\nclick shifting world/Fort Aestrin/shipyard/documents\nscreen\n",
+                "EconomyOverhaul", InstantShips());
+            Assert.Contains("Cog #2 was seized by EconomyOverhaul's bottomry", play.Log);
+            Assert.Contains("EconomyOverhaul: BOAT Cog(Clone) is for sale again.", play.Output);
+            Assert.Contains("EconomyOverhaul: BOAT Sanbuq is for sale again.", play.Output);
+            Assert.Contains("text: Dhow #1", play.Screens[0]);
+            Assert.DoesNotContain("Cog #2", play.Screens[0]);
+            Assert.DoesNotContain("Sanbuq", play.Screens[0]);
+        }
+
+        // Job 18: a copy of a Brig carrying the other mods' parts is built from a template without the parts
+        // the plug-in strips, and is admitted at the shipyard.
+        [Fact]
+        public void ACopyOfAHullWithOtherModsPartsIsBuiltWithoutThem()
+        {
+            const string brig = "shifting world/BOAT Brig";
+            var play = Play.Run(OrderAtAestrin + "click Brig\nclick Order\nclick Take out\nwait 5\nscreen\n", "all", InstantShips(),
+                new[] { "--on-load", $"TowableBoats.TowingSet.Fit {brig}; MoreSailwindSails.Stays.FishermansStay.FishermansStayRegistry.Fit {brig}; " +
+                    $"ShipyardExpansion.Plugin.AddParts {brig}; NANDFixes.RegisterClipSurfaceInput.Fit {brig}" });
+            Assert.Contains("NANDFixes: the BOAT Brig template's clipping mask lost the interior trigger", play.Log);
+            Assert.Contains("MoreSailwindSails: the BOAT Brig template lost the Fisherman's Stays its original got (1 parts, 3 objects)", play.Log);
+            Assert.Contains("Copies: built Brig #2 (copy 1, hull 50).", play.Log);
+            Assert.Contains("Shipyard: BOAT Brig(Clone) admitted.", play.Output);
+            Assert.Contains("= Store\\nship", play.Screens[0]);
         }
     }
 }

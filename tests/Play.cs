@@ -19,11 +19,11 @@ namespace ShipwrightAndTransport.Tests
         private static readonly string Example = typeof(Play).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .First(a => a.Key == "Example").Value;
 
-        internal static Play Run(string actions, string mods = null, string root = null)
+        internal static Play Run(string actions, string mods = null, string root = null, string[] args = null)
         {
             root = root ?? Directory.CreateTempSubdirectory("shipwright-").FullName;
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { Example, "--root", root }.Concat(mods != null ? new[] { "--mods", mods } : new string[0]))
+            foreach (var arg in new[] { Example, "--root", root }.Concat(mods != null ? new[] { "--mods", mods } : new string[0]).Concat(args ?? new string[0]))
                 start.ArgumentList.Add(arg);
             using (var process = Process.Start(start))
             {

@@ -1,5 +1,6 @@
 // Stands in for EconomyOverhaul: rented ships, bottomry pledges and seizures, cargo loans, its trade
 // fleet of traders and the office wharves it raises.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -13,10 +14,10 @@ namespace EconomyOverhaul
     [BepInPlugin("economyauthor.EconomyOverhaul", "EconomyOverhaul", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
-        // The wharves stand (again) whenever the game's scene is laid out.
+        // The wharves stand (again) whenever the game's scene is laid out; the lender takes the seized ships it loads.
         void Awake()
         {
-            SceneManager.sceneLoaded += (scene, mode) => OfficeWharfApi.RaiseAll();
+            SceneManager.sceneLoaded += (scene, mode) => { OfficeWharfApi.RaiseAll(); StartCoroutine(Bottomry.HandBack()); };
             OfficeWharfApi.RaiseAll();
         }
     }
@@ -39,16 +40,27 @@ namespace EconomyOverhaul
         public static bool Pledged(int saveIndex) => pledges.TryGetValue(saveIndex, out var p) && !p.seized;
         public static Pledge Seized(int saveIndex) => pledges.TryGetValue(saveIndex, out var p) && p.seized ? p : null;
 
-        // The lender takes the ship: it is no longer the player's and is offered for sale again.
+        // The lender seizes the ship; it is taken at the next load.
         public static void Seize(int saveIndex)
         {
             if (!pledges.TryGetValue(saveIndex, out var pledge)) pledges[saveIndex] = pledge = new Pledge { saveIndex = saveIndex };
             pledge.seized = true;
-            var saved = SaveLoadManager.instance ? SaveLoadManager.instance.GetObject(saveIndex) : null;
-            var boat = saved ? saved.GetComponent<PurchasableBoat>() : null;
-            if (!boat) return;
-            saved.extraSetting = false;
-            Pledges.ShowSale(boat);
+        }
+
+        // The seized ships the scene holds as it loads (the game's own) are no longer the player's once the
+        // save is applied, and are offered for sale again.
+        internal static IEnumerator HandBack()
+        {
+            var manager = SaveLoadManager.instance;
+            var ships = pledges.Values.Where(p => p.seized && manager).Select(p => manager.GetObject(p.saveIndex)).Where(s => s).ToList();
+            while (GameState.currentlyLoading) yield return null;
+            foreach (var saved in ships)
+            {
+                var boat = saved ? saved.GetComponent<PurchasableBoat>() : null;
+                if (!boat || !saved.extraSetting) continue;
+                saved.extraSetting = false;
+                Pledges.ShowSale(boat);
+            }
         }
     }
 
@@ -68,7 +80,9 @@ namespace EconomyOverhaul
         public static void ShowSale(PurchasableBoat boat)
         {
             var sign = purchaseUI.GetValue(boat) as GameObject;
-            if (sign) sign.SetActive(true);
+            if (!sign) return;
+            sign.SetActive(true);
+            Debug.Log("EconomyOverhaul: " + boat.name + " is for sale again.");
         }
 
         // The player's own ships, among which a forced move picks.
