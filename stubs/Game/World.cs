@@ -258,9 +258,9 @@ public static class World
     }
 
     // The shipyard: documents 30 m north of the port, its area (60 × 80 m) beyond, the cut in it, the release point past it.
-    private static void BuildShipyard(Transform port, int region)
+    public static GameObject BuildShipyard(Transform port, int region, string name = "shipyard")
     {
-        var go = Node("shipyard", port, new Vector3(0f, 0f, 30f));
+        var go = Node(name, port, new Vector3(0f, 0f, 30f));
         var yard = go.AddComponent<Shipyard>();
         yard.region = region;
         go.AddComponent<ShipyardCameraRotator>().enabled = false;
@@ -276,6 +276,7 @@ public static class World
         documents.GetComponent<MeshRenderer>().sharedMaterial = standard;
         documents.AddComponent<ShipyardDocuments>().shipyard = yard;
         Node("mooring cleat", go.transform, new Vector3(12f, 0f, 50f));
+        return go;
     }
 
     private static GameObject BuildShip(int i, Transform world, Transform walkCols, List<BoatHorizon> horizons)

@@ -164,35 +164,8 @@ namespace EconomyOverhaul
             {
                 if (wharves.TryGetValue(house.Key, out var standing) && standing) continue;
                 var port = global::Port.ports?.FirstOrDefault(p => p && p.GetPortName() == house.Value);
-                if (port) wharves[house.Key] = Raise(port.transform, Sites.First(s => s.port == house.Value).region);
+                if (port) wharves[house.Key] = World.BuildShipyard(port.transform, Sites.First(s => s.port == house.Value).region, "office wharf");
             }
-        }
-
-        // Laid out as the game's shipyards are: documents, the area beyond, the edit and release positions.
-        static GameObject Raise(Transform port, int region)
-        {
-            var go = Node("office wharf", port, new Vector3(0f, 0f, 30f));
-            var yard = go.AddComponent<Shipyard>();
-            yard.region = region;
-            go.AddComponent<ShipyardCameraRotator>().enabled = false;
-            yard.area = Node("shipyard area", go.transform, new Vector3(0f, 0f, 60f)).transform;
-            yard.area.localScale = new Vector3(60f, 20f, 80f);
-            yard.editedShipPosition = Node("edited ship position", go.transform, new Vector3(0f, 0f, 60f)).transform;
-            yard.shipReleasePosition = Node("ship release position", go.transform, new Vector3(0f, 0f, 170f)).transform;
-            var documents = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            documents.name = "documents";
-            documents.transform.SetParent(go.transform, false);
-            documents.transform.localPosition = new Vector3(0f, 1f, 0f);
-            documents.AddComponent<ShipyardDocuments>().shipyard = yard;
-            return go;
-        }
-
-        static GameObject Node(string name, Transform parent, Vector3 localPosition)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            go.transform.localPosition = localPosition;
-            return go;
         }
 
         // The player sells the house at that port: its wharf goes.
