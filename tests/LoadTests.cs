@@ -54,11 +54,7 @@ namespace ShipwrightAndTransport.Tests
         public void CargoFeePercentChangesTheStorageFee()
         {
             var play = Play.Run(
-                "click shifting world/Gold Rock City/shipyard/documents\n" +
-                "wait 1.2\n" +
-                "click Store\\nship\n" +
-                "click Store\n" +
-                "wait 3\n" +
+                Play.StoreDhow +
                 "click shifting world/Gold Rock City/shipyard/documents\n" +
                 "click Transport\n" +
                 "click to Fort Aestrin\n" +

@@ -5,8 +5,6 @@ namespace ShipwrightAndTransport.Tests
 {
     public class ModTests
     {
-        // The Dhow stored at Gold Rock City, which then opens its board.
-        const string StoreDhow = "click shifting world/Gold Rock City/shipyard/documents\nwait 2\nclick Store\\nship\nclick Store\nwait 3\n";
         const string OrderAtAestrin = "goto shifting world/Fort Aestrin/shipyard/documents\nclick shifting world/Fort Aestrin/shipyard/documents\nclick order\n";
         const string Days = "goto 0 1 -100\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\n";
 
@@ -15,7 +13,7 @@ namespace ShipwrightAndTransport.Tests
         [Fact]
         public void AStoredShipTradesInTheFleetAndComesBackWhenDismissed()
         {
-            var play = Play.Run(StoreDhow +
+            var play = Play.Run(Play.StoreDhow +
                 "click shifting world/Gold Rock City/shipyard/documents\nclick Sanbuq #1  -  at sea\nclick Transport\n" +
                 "click to Gold Rock City\nclick Send\nclick Confirm\n" + Days +
                 "goto 0 1 28\nclick shifting world/Gold Rock City/shipyard/documents\nclick Sanbuq #1\n" +
@@ -33,7 +31,7 @@ namespace ShipwrightAndTransport.Tests
         [Fact]
         public void AWharfStoresFreeAndItsShipsMoveOnWhenItGoes()
         {
-            var play = Play.Run(StoreDhow +
+            var play = Play.Run(Play.StoreDhow +
                 "click shifting world/Gold Rock City/shipyard/documents\nclick Dhow #1\nclick Transport\n" +
                 "click to Oasis\nclick Send\nclick Confirm\n" + Days +
                 "goto shifting world/Oasis/office wharf/documents\nclick shifting world/Oasis/office wharf/documents\nclick Dhow #1\nscreen\n" +

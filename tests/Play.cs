@@ -19,6 +19,9 @@ namespace ShipwrightAndTransport.Tests
         private static readonly string Example = typeof(Play).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .First(a => a.Key == "Example").Value;
 
+        /// <summary>The player's Dhow, admitted at Gold Rock City, stored there through the menu's Store ship card.</summary>
+        internal const string StoreDhow = "click shifting world/Gold Rock City/shipyard/documents\nwait 2\nclick Store\\nship\nclick Store\nwait 3\n";
+
         internal static Play Run(string actions, string mods = null, string root = null, string[] args = null)
         {
             root = root ?? Directory.CreateTempSubdirectory("shipwright-").FullName;

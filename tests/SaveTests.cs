@@ -15,11 +15,7 @@ namespace ShipwrightAndTransport.Tests
         public void SaveAndLoadKeepTheModsData()
         {
             var play = Play.Run(
-                "click shifting world/Gold Rock City/shipyard/documents\n" +
-                "wait 1.2\n" +
-                "click Store\\nship\n" +
-                "click Store\n" +
-                "wait 3\n" +
+                Play.StoreDhow +
                 "click shifting world/Gold Rock City/shipyard/documents\n" +
                 "click " + NameField + "\n" +
                 "type Gull\\n\n" +

@@ -5,8 +5,7 @@ namespace ShipwrightAndTransport.Tests
     public class VoyageTests
     {
         private const string Store =
-            "click shifting world/Gold Rock City/shipyard/documents\nwait 2\nclick Store\\nship\nclick Store\nwait 1\n" +
-            "click shifting world/Gold Rock City/shipyard/documents\n";
+            Play.StoreDhow + "click shifting world/Gold Rock City/shipyard/documents\n";
 
         private const string BookTow =
             "goto shifting world/Fort Aestrin/shipyard/documents\n" +
