@@ -53,11 +53,6 @@ namespace UnityEngine
             foreach (Object o in assets) if (o is T t && o && string.Equals(o.name, name, StringComparison.OrdinalIgnoreCase)) return t;
             return null;
         }
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects) foreach (Object o in assets) DestroyImmediate(o);
-            DestroyImmediate(this);
-        }
 
         Object Build(string type, JsonElement e)
         {

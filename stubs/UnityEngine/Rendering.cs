@@ -38,7 +38,6 @@ namespace UnityEngine
     {
         static Material standard;
         internal static Material Default => standard ? standard : standard = new Material(Shader.Find("Standard")) { name = "Default-Material", isAsset = true };
-        static readonly HashSet<string> known = new HashSet<string> { "_Color", "_MainTex", "_Glossiness", "_Metallic", "_BumpMap", "_EmissionColor", "_Cutoff", "_Mode" };
         Dictionary<string, float> floats = new Dictionary<string, float>();
         Dictionary<string, Color> colors = new Dictionary<string, Color>();
         Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
@@ -60,10 +59,7 @@ namespace UnityEngine
         public int renderQueue { get => queue >= 0 ? queue : 2000; set => queue = value; }
         public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value ?? new string[0]); }
         public void EnableKeyword(string k) { if (!keywords.Contains(k)) keywords.Add(k); }
-        public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool HasProperty(string n) => known.Contains(n) || floats.ContainsKey(n) || colors.ContainsKey(n) || textures.ContainsKey(n);
         public void SetFloat(string n, float v) => floats[n] = v;
-        public float GetFloat(string n) => floats.TryGetValue(n, out float v) ? v : 0f;
         public void SetTexture(string n, Texture v) => textures[n] = v;
         public Texture GetTexture(string n) => textures.TryGetValue(n, out Texture v) ? v : null;
         public bool SetPass(int pass) => true;

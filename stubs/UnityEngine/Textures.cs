@@ -31,8 +31,6 @@ namespace UnityEngine
 
         public Color32[] GetPixels32() => (Color32[])Pixels.Clone();
         public void SetPixels32(Color32[] colors) { if (colors.Length != w * h) throw new ArgumentException("SetPixels32: wrong number of pixels"); pixels = (Color32[])colors.Clone(); }
-        public Color[] GetPixels() => Array.ConvertAll(Pixels, c => (Color)c);
-        public void SetPixels(Color[] colors) => SetPixels32(Array.ConvertAll(colors, c => (Color32)c));
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
