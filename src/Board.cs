@@ -600,8 +600,8 @@ namespace ShipwrightAndTransport
             row.Button.Clicked = clicked;
         }
 
-        // A list page at a time. <c>paging</c> lists (the ship list) page
-        // like the mission list; other lists fit one page and show no arrows.
+        // A list page at a time. <c>paging</c> lists (the ship and destination
+        // lists) page like the mission list; other lists fit one page and show no arrows.
         private void ShowList(BoardList kind, int selected, bool paging, string back, Action backClicked)
         {
             list = kind;
@@ -1342,7 +1342,7 @@ namespace ShipwrightAndTransport
                     selected = i;
                 }
             }
-            ShowList(BoardList.Destinations, destinations.Count > 0 ? selected : -1, false, "back", delegate { ShowShips(index); });
+            ShowList(BoardList.Destinations, destinations.Count > 0 ? selected : -1, true, "back", delegate { ShowShips(index); });
             if (destinations.Count == 0)
             {
                 BeginPage(delegate { ShowShips(index); });
@@ -1451,7 +1451,7 @@ namespace ShipwrightAndTransport
                     selected = i;
                 }
             }
-            ShowList(BoardList.Destinations, destinations.Count > 0 ? selected : -1, false, "back", delegate { ShowShips(index); });
+            ShowList(BoardList.Destinations, destinations.Count > 0 ? selected : -1, true, "back", delegate { ShowShips(index); });
             if (destinations.Count == 0)
             {
                 BeginPage(delegate { ShowShips(index); });

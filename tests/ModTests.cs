@@ -62,6 +62,19 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("[board]", without.Screens[0]);
         }
 
+        // Job 8 and 9 with EconomyOverhaul's wharves and Chronos: eight yards, so the tow's destinations page, and
+        // Chronos, past the fifth, is reached through the page arrow and booked.
+        [Fact]
+        public void DestinationsPastTheFifthAreReachedThroughThePageArrow()
+        {
+            var play = Play.Run("goto shifting world/Fort Aestrin/shipyard/documents\nclick shifting world/Fort Aestrin/shipyard/documents\n" +
+                "click Sanbuq #1  -  at sea\nclick Transport\nscreen\nclick >\nclick to Chronos\nclick Send\nclick Confirm\nscreen\n",
+                "EconomyOverhaul,OldChronian");
+            Assert.Contains("(page count): 1 / 2", play.Screens[0]);
+            Assert.DoesNotContain("to Chronos", play.Screens[0]);
+            Assert.Contains("text: Sanbuq #1  -  tow to Chronos", play.Screens[1]);
+        }
+
         // A root whose settings build ordered ships at once.
         static string InstantShips()
         {
