@@ -61,7 +61,8 @@ static class Program
         switch (verb)
         {
             case "click":
-                var labelled = Clickables().FirstOrDefault(b => Label(b) == rest.Replace("\\n", "\n"));
+                var labelled = rest.StartsWith("#") && int.TryParse(rest.Substring(1), out int n) ? Clickables().ElementAtOrDefault(n - 1)
+                    : Clickables().FirstOrDefault(b => Label(b) == rest.Replace("\\n", "\n"));
                 if (labelled) labelled.OnActivate();
                 else if (!World.Click(rest)) Console.WriteLine("! nothing to click at " + rest);
                 EngineLoop.Frame();
@@ -143,12 +144,13 @@ static class Program
         }
     }
 
-    // What the player reads, and what there is to click on the open board or menu, by path or by its label.
+    // What the player reads, and what there is to click on the open board or menu, by number, path or label.
     static void Screen()
     {
         Console.Write(World.Screen());
+        int number = 0;
         foreach (var button in Clickables())
-            Console.WriteLine("[click] " + World.Path(button.transform) + (Label(button) != null ? "  = " + Label(button).Replace("\n", "\\n") : ""));
+            Console.WriteLine("[click] #" + ++number + " " + World.Path(button.transform) + (Label(button) != null ? "  = " + Label(button).Replace("\n", "\\n") : ""));
         Plates();
     }
 

@@ -12,13 +12,15 @@ namespace ShipwrightAndTransport.Tests
                              "click Sanbuq #1  -  at sea\n" +
                              "click Name plate\n";
 
-        // Job 11: the plate page shows a size, a price and the picture; the life-size plate stands by the documents
-        // until they are clicked; buying takes the price and lays a plate whose face is inked inside the style's text
+        // Job 11: the plate page shows a size, a price and the picture; the scale's ">" (the second ">", by its number)
+        // makes the plate 1.1 and its price 1.1 times; the life-size plate stands by the documents until they are
+        // clicked; buying takes the price and lays a plate of that scale whose face is inked inside the style's text
         // box, and it is still inked after a save and load.
         [Fact]
         public void BuyingAPlateLaysItInkedOnTheDocumentsAndItKeepsItsName()
         {
             var play = Play.Run(Plate + "wait 1\nscreen\n" +
+                "click #15\n" +
                 "click Preview size\nscreen\n" +
                 "click shifting world/Fort Aestrin/shipyard/documents\nscreen\n" +
                 "click Buy\nwait 1\nscreen\n" +
@@ -28,11 +30,16 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("(destination)(Clone): 10", s[0]);
             Assert.Contains("(total gold)(Clone): 1250", s[0]);
             Assert.Contains("[picture] ", s[0]);
+            Assert.Contains("[click] #15 mission board/Shipwright board/mission_details_UI_bg/details UI/Shipwright page/shipwright arrow/mission button (next(Clone)/bg+trigger  = >", s[0]);
             Assert.Contains("[plate] shifting world/Shipwright plate preview: face inked", s[1]);
             Assert.DoesNotContain("Buy", s[1]);
             Assert.DoesNotContain("Shipwright plate preview", s[2]);
             Assert.Contains("= Buy", s[2]);
-            Assert.Contains("[purse] 50000, 200000, 298750, 5000000", s[3]);
+            Assert.Contains("(destination)(Clone): 10\n", s[2]);
+            Assert.Contains("(destination)(Clone): 1.1\n", s[2]);
+            Assert.Contains("(total gold)(Clone): 1375", s[2]);
+            Assert.Contains("plate size 1.1, 1375 Crowns", play.Log);
+            Assert.Contains("[purse] 50000, 200000, 298625, 5000000", s[3]);
             foreach (var screen in new[] { s[3], s[4] })
             {
                 // Aestrin Brass Anchor's text box: x 77.9 to 1850.2, y 260.1 to 620.1 of 1928 x 711.
