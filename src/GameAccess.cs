@@ -326,13 +326,13 @@ namespace ShipwrightAndTransport
         internal static bool WorldShifting()
         {
             // Counts as shifting when either the flag for this frame is set or the manager's
-            // private shifting field is true.
-            return FloatingOriginManager.ShiftingThisFrame ||
-                   FloatingOriginManager.instance && ManagerShifting(FloatingOriginManager.instance);
+            // private shifting field is true. A missing field reads as not shifting.
+            try { return FloatingOriginManager.ShiftingThisFrame ||
+                         FloatingOriginManager.instance && (bool)ManagerShifting.GetValue(FloatingOriginManager.instance); }
+            catch (Exception e) { Report("FloatingOriginManager.shifting", e); return false; }
         }
 
-        private static readonly AccessTools.FieldRef<FloatingOriginManager, bool> ManagerShifting =
-            AccessTools.FieldRefAccess<FloatingOriginManager, bool>("shifting");
+        private static readonly FieldInfo ManagerShifting = AccessTools.Field(typeof(FloatingOriginManager), "shifting");
 
         internal static void ForgetMissionUI()
         {
