@@ -4,7 +4,7 @@ namespace ShipwrightAndTransport.Tests
 {
     public class BoardTests
     {
-        // Job 3: a served shipyard's documents, clicked with no ship in its area, open the ship list;
+        // A served shipyard's documents, clicked with no ship in its area, open the ship list;
         // walking away closes it.
         [Fact]
         public void DocumentsOpenTheShipListAndWalkingAwayClosesIt()

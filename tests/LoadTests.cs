@@ -7,7 +7,7 @@ namespace ShipwrightAndTransport.Tests
     {
         private const string NameField = "mission board/Shipwright board/mission_details_UI_bg/details UI/Shipwright page/shipwright name field/bg+trigger(Clone)";
 
-        // Job 1: the loader starts the plug-in: its settings file, log, plate bundle, patches and hull templates.
+        // The loader starts the plug-in: its settings file, log, plate bundle, patches and hull templates.
         [Fact]
         public void LoaderStartsThePlugIn()
         {
@@ -19,7 +19,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("failed", play.Log);
         }
 
-        // Job 2: Ctrl+F6 writes the status report to the log and says so on screen.
+        // Ctrl+F6 writes the status report to the log and says so on screen.
         [Fact]
         public void StatusKeyWritesTheReport()
         {
@@ -29,7 +29,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("shipyard Gold Rock City, Al'Ankh Lions: loaded, in its area: Dhow #1", play.Log);
         }
 
-        // Job 4: the name is typed on the board (Enter saves, Esc cancels); the game gets none of the keys.
+        // The name is typed on the board (Enter saves, Esc cancels); the game gets none of the keys.
         [Fact]
         public void NamingKeepsTheKeysFromTheGame()
         {
@@ -49,7 +49,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("[pause menu", play.Output);
         }
 
-        // Job 16: the cargo fee percent counts at once, for a ship already stored too (526 Crowns a day at 1%, 525 at 0%).
+        // The cargo fee percent counts at once, for a ship already stored too (526 Crowns a day at 1%, 525 at 0%).
         [Fact]
         public void CargoFeePercentChangesTheStorageFee()
         {

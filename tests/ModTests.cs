@@ -8,7 +8,7 @@ namespace ShipwrightAndTransport.Tests
         const string OrderAtAestrin = "goto shifting world/Fort Aestrin/shipyard/documents\nclick shifting world/Fort Aestrin/shipyard/documents\nclick order\n";
         const string Days = "goto 0 1 -100\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\nsleep 24\nwait 2.1\n";
 
-        // Job 17: a stored game ship (the Sanbuq, towed in empty) joins EconomyOverhaul's trade fleet for its fee,
+        // A stored game ship (the Sanbuq, towed in empty) joins EconomyOverhaul's trade fleet for its fee,
         // is off the ship list while it trades, and is back when its trader is dismissed.
         [Fact]
         public void AStoredShipTradesInTheFleetAndComesBackWhenDismissed()
@@ -27,7 +27,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("mission button (1)/text: Sanbuq #1", play.Screens[1]);
         }
 
-        // Job 17: an office wharf stores for free; when its house is sold, its ships move to its main shipyard.
+        // An office wharf stores for free; when its house is sold, its ships move to its main shipyard.
         [Fact]
         public void AWharfStoresFreeAndItsShipsMoveOnWhenItGoes()
         {
@@ -43,7 +43,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("Take out", play.Screens[1]);
         }
 
-        // Job 18: the sail maker open hides Store ship; a stowed dinghy refuses the store; Chronos is served only
+        // The sail maker open hides Store ship; a stowed dinghy refuses the store; Chronos is served only
         // with OldChronian loaded.
         [Fact]
         public void OtherModsShapeStoringAndServing()
@@ -62,7 +62,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("[board]", without.Screens[0]);
         }
 
-        // Job 8 and 9 with EconomyOverhaul's wharves and Chronos: eight yards, so the tow's destinations page, and
+        // Transport and tow with EconomyOverhaul's wharves and Chronos: eight yards, so the tow's destinations page, and
         // Chronos, past the fifth, is reached through the page arrow and booked.
         [Fact]
         public void DestinationsPastTheFifthAreReachedThroughThePageArrow()
@@ -84,7 +84,7 @@ namespace ShipwrightAndTransport.Tests
             return root;
         }
 
-        // Job 17: seized ships are not the player's after the next load: the game's Sanbuq as EconomyOverhaul
+        // Seized ships are not the player's after the next load: the game's Sanbuq as EconomyOverhaul
         // hands it back, a copy (an instant Cog, save index 1010) as the plug-in hands it back for it.
         [Fact]
         public void SeizedShipsAreHandedBackAfterALoad()
@@ -101,7 +101,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("Sanbuq", play.Screens[0]);
         }
 
-        // Job 18: a copy of a Brig carrying the other mods' parts is built from a template without the parts
+        // A copy of a Brig carrying the other mods' parts is built from a template without the parts
         // the plug-in strips, and is admitted at the shipyard.
         [Fact]
         public void ACopyOfAHullWithOtherModsPartsIsBuiltWithoutThem()

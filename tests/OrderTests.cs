@@ -9,7 +9,7 @@ namespace ShipwrightAndTransport.Tests
             "goto shifting world/Fort Aestrin/shipyard/documents\n" +
             "click shifting world/Fort Aestrin/shipyard/documents\nclick order\n";
 
-        // Job 10: a Cog ordered at Fort Aestrin is built from the goods dropped at its sign and waits in storage.
+        // A Cog ordered at Fort Aestrin is built from the goods dropped at its sign and waits in storage.
         [Fact]
         public void OrderedHullIsBuiltFromDeliveredGoods()
         {
@@ -29,7 +29,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("= Sell", play.Screens[2]);
         }
 
-        // Job 10: the first click on Cancel order only asks; the second cancels.
+        // The first click on Cancel order only asks; the second cancels.
         [Fact]
         public void CancellingAnOrderTakesTwoClicks()
         {

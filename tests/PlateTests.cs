@@ -12,7 +12,7 @@ namespace ShipwrightAndTransport.Tests
                              "click Sanbuq #1  -  at sea\n" +
                              "click Name plate\n";
 
-        // Job 11: the plate page shows a size, a price and the picture; the scale's ">" (the second ">", by its number)
+        // The plate page shows a size, a price and the picture; the scale's ">" (the second ">", by its number)
         // makes the plate 1.1 and its price 1.1 times; the life-size plate stands by the documents until they are
         // clicked; buying takes the price and lays a plate of that scale whose face is inked inside the style's text
         // box, and it is still inked after a save and load.

@@ -10,7 +10,7 @@ namespace ShipwrightAndTransport.Tests
         private const string NameField = "mission board/Shipwright board/mission_details_UI_bg/details UI/Shipwright page/shipwright name field/bg+trigger(Clone)";
         private const string Key = "BriviLin.ShipwrightTransport";
 
-        // Job 12: a stored ship, its typed name and a named order come back after a save and load; a new game starts empty.
+        // A stored ship, its typed name and a named order come back after a save and load; a new game starts empty.
         [Fact]
         public void SaveAndLoadKeepTheModsData()
         {
@@ -44,7 +44,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("Swift", play.Screens[2]);
         }
 
-        // Job 12: data of a newer version turns the mod off for that save and is written back unchanged.
+        // Data of a newer version turns the mod off for that save and is written back unchanged.
         [Fact]
         public void NewerDataTurnsTheModOffAndIsKept()
         {

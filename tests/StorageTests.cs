@@ -23,7 +23,7 @@ namespace ShipwrightAndTransport.Tests
             using (var stream = File.Create(path)) new BinaryFormatter().Serialize(stream, file);
         }
 
-        // Job 5: an admitted ship is stored from the menu's card: cargo packed, parked, a record with its fee.
+        // An admitted ship is stored from the menu's card: cargo packed, parked, a record with its fee.
         [Fact]
         public void StoreShipPacksTheCargoAndFilesTheShipWithItsFee()
         {
@@ -35,7 +35,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("Take out", play.Screens[1]);
         }
 
-        // Job 5: a crate aboard still holding items keeps the ship out of storage.
+        // A crate aboard still holding items keeps the ship out of storage.
         [Fact]
         public void AFilledCrateAboardIsRefused()
         {
@@ -46,7 +46,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("Stored Dhow", play.Log);
         }
 
-        // Job 6 and issue 9: a stored game ship is taken out for its fee and admitted; the items
+        // A stored game ship is taken out for its fee and admitted; the items
         // packed in its crate go back into that crate at once.
         [Fact]
         public void TakeOutChargesTheFeeAndPutsCratedItemsBack()
@@ -63,7 +63,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("Crate check (take-out, Dhow #1): 1 item(s) in 1 crate(s): nails in", play.Log);
         }
 
-        // Job 7: a stored shipyard-built ship is sold, net of the storage fee due.
+        // A stored shipyard-built ship is sold, net of the storage fee due.
         [Fact]
         public void SellingABuiltShipPaysNetOfTheFeeDue()
         {
@@ -79,7 +79,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.DoesNotContain("Dhow #2", play.Screens[1].Replace("[notification] Sold Dhow #2.", ""));
         }
 
-        // Job 14: the player coming near the parking field sends the stored ships to the other one.
+        // The player coming near the parking field sends the stored ships to the other one.
         [Fact]
         public void StoredShipsMoveToTheOtherFieldWhenThePlayerComesNear()
         {
@@ -87,7 +87,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("The player came near the parking field: stored ships move to the backup field.", play.Log);
         }
 
-        // Job 15: the game's rescue passes over a stored ship even when it is the closest.
+        // The game's rescue passes over a stored ship even when it is the closest.
         [Fact]
         public void RescueNeverSendsThePlayerToAStoredShip()
         {

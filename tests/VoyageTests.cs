@@ -12,7 +12,7 @@ namespace ShipwrightAndTransport.Tests
             "click shifting world/Fort Aestrin/shipyard/documents\n" +
             "click Sanbuq #1  -  at sea\nclick Transport\nclick Send\nclick Confirm\nscreen\n";
 
-        // Job 8: a stored ship is sent to another shipyard for the fee asked, and is filed there on arrival.
+        // A stored ship is sent to another shipyard for the fee asked, and is filed there on arrival.
         [Fact]
         public void StoredShipIsSentAndFiledAtTheOtherShipyard()
         {
@@ -30,7 +30,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("day 12\n", play.Screens[2]);
         }
 
-        // Job 9: the tug reaches the Sanbuq at sea, takes it and brings it into storage at Gold Rock City.
+        // The tug reaches the Sanbuq at sea, takes it and brings it into storage at Gold Rock City.
         [Fact]
         public void TugFetchesAShipFromOpenWater()
         {
@@ -47,7 +47,7 @@ namespace ShipwrightAndTransport.Tests
             Assert.Contains("Stored since:\n", play.Screens[1]);
         }
 
-        // Job 9: a ship that sinks before the tug takes it ends the tow; only the tow leg is paid back.
+        // A ship that sinks before the tug takes it ends the tow; only the tow leg is paid back.
         [Fact]
         public void SunkShipCancelsTheTowAndRefundsTheTowLeg()
         {
