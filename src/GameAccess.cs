@@ -112,14 +112,14 @@ namespace ShipwrightAndTransport
             }
             if (leaving.Count == 0) return;
 
-            var crates = new List<string>();
+            var names = new List<string>();
             foreach (var pair in leaving)
             {
                 LeaveShip(pair.Key, pair.Value > 0 ? pair.Value : -1);
-                crates.Add(pair.Key.name);
+                names.Add(pair.Key.name);
             }
             Log.Info("Left " + leaving.Count + " item(s) in their crates off " + Ships.NameOf(index)
-                + ", not packed with it: " + string.Join(", ", crates.ToArray()) + ".");
+                + ", not packed with it: " + string.Join(", ", names.ToArray()) + ".");
         }
 
         // Detaches the crate screen's position tracker when it sits under a crate on this ship.
@@ -130,14 +130,14 @@ namespace ShipwrightAndTransport
         /// </summary>
         private static void FreeCrateScreen(int index)
         {
-            var shelf = CrateInventoryUI.instance ? CrateUITracker?.GetValue(CrateInventoryUI.instance) as Transform : null;
+            var tracker = CrateInventoryUI.instance ? CrateUITracker?.GetValue(CrateInventoryUI.instance) as Transform : null;
             var all = SaveLoadManager.instance ? SaveLoadManager.instance.GetCurrentPrefabs() : null;
-            if (!shelf || !shelf.parent || all == null) return;
+            if (!tracker || !tracker.parent || all == null) return;
             foreach (var p in all)
             {
-                if (!p || p.GetParentObject() != index || !((Component)p).GetComponent<CrateInventory>()
-                    || !shelf.IsChildOf(p.transform)) continue;
-                shelf.SetParent(null);
+                if (!p || p.GetParentObject() != index || !p.GetComponent<CrateInventory>()
+                    || !tracker.IsChildOf(p.transform)) continue;
+                tracker.SetParent(null);
                 return;
             }
         }
@@ -222,11 +222,11 @@ namespace ShipwrightAndTransport
             // A ship already in the list stays. One added here is removed in finally, even when
             // the call throws.
             var present = Shipyards.BoatsInArea(yard);
-            bool listed = !present.Contains(ship);
-            if (listed) present.Add(ship);
+            bool added = !present.Contains(ship);
+            if (added) present.Add(ship);
             try { yard.ActivateDocuments(); }
             catch (Exception e) { Report("Shipyard.ActivateDocuments", e); return false; }
-            finally { if (listed) present.Remove(ship); }
+            finally { if (added) present.Remove(ship); }
             // Success is judged from the game state after the call.
             return GameState.currentShipyard == yard && yard.GetCurrentBoat() == ship;
         }

@@ -37,12 +37,12 @@ namespace ShipwrightAndTransport
             return runs;
         }
 
-        private static bool Edge(double num, double limit, ref double t0, ref double t1)
+        private static bool Edge(double delta, double limit, ref double t0, ref double t1)
         {
             // A segment parallel to this edge is kept only if it lies on the inner side.
-            if (num == 0) return limit >= 0;
-            double t = limit / num;
-            if (num < 0) { if (t > t1) return false; if (t > t0) t0 = t; }
+            if (delta == 0) return limit >= 0;
+            double t = limit / delta;
+            if (delta < 0) { if (t > t1) return false; if (t > t0) t0 = t; }
             else { if (t < t0) return false; if (t < t1) t1 = t; }
             return true;
         }

@@ -71,7 +71,7 @@ namespace ShipwrightAndTransport
 
                 // the first material of a game item on a Standard shader that isn't one of the bundle's
                 Shader gameShader = null;
-                string prefab = null;
+                string source = null;
                 GameObject[] directoryPrefabs = directory.directory ?? new GameObject[0];
                 for (int i = 0; i < directoryPrefabs.Length && gameShader == null; i++)
                 {
@@ -85,7 +85,7 @@ namespace ShipwrightAndTransport
                                 && !bundleShaders.Contains(material.shader))
                             {
                                 gameShader = material.shader;
-                                prefab = "prefab " + i + " '" + directoryPrefabs[i].name + "', material '" + material.name + "'";
+                                source = "prefab " + i + " '" + directoryPrefabs[i].name + "', material '" + material.name + "'";
                                 break;
                             }
                         if (gameShader) break;
@@ -98,7 +98,7 @@ namespace ShipwrightAndTransport
                 }
 
                 GameStandard = gameShader;
-                int forks = 0, continued = 0;
+                int switched = 0, onGameShader = 0;
                 foreach (Material material in materials)
                 {
                     if (material.shader != gameShader)
@@ -110,16 +110,16 @@ namespace ShipwrightAndTransport
                         material.shader = gameShader;
                         material.shaderKeywords = keywords;
                         if (material.renderQueue != queue) material.renderQueue = queue;
-                        forks++;
+                        switched++;
                     }
                     // Counts the materials that end on the game's shader, whether switched now or
                     // already on it; fewer than all of them is logged as an error.
-                    if (material.shader && material.shader.GetInstanceID() == gameShader.GetInstanceID()) continued++;
+                    if (material.shader && material.shader.GetInstanceID() == gameShader.GetInstanceID()) onGameShader++;
                 }
-                if (continued < materials.Count)
-                    Log.Error("Plates: only " + continued + " of the " + materials.Count + " plate materials use the game's Standard shader (from " + prefab + ").");
-                else if (forks > 0)
-                    Log.Info("Plates: " + forks + " of their " + materials.Count + " materials now use the game's Standard shader (from " + prefab + "), so the fog covers them; each checked.");
+                if (onGameShader < materials.Count)
+                    Log.Error("Plates: only " + onGameShader + " of the " + materials.Count + " plate materials use the game's Standard shader (from " + source + ").");
+                else if (switched > 0)
+                    Log.Info("Plates: " + switched + " of their " + materials.Count + " materials now use the game's Standard shader (from " + source + "), so the fog covers them; each checked.");
             }
             catch (Exception e)
             {
@@ -170,22 +170,22 @@ namespace ShipwrightAndTransport
         }
 
         // The face's wood, and the ornament mask on the styles that have one.
-        internal static byte[] FaceWood(PlateStyle style) => Input(style.Key + "-face-wood", style, false);
+        internal static byte[] FaceWood(PlateStyle style) => TexturePixels(style.Key + "-face-wood", style, false);
 
         /// <summary>
         /// Null for styles without an ornament mask.
         /// </summary>
         internal static byte[] Ornaments(PlateStyle style)
-            => style.Ornaments ? Input(style.Key + "-ornaments", style, true) : null;
+            => style.Ornaments ? TexturePixels(style.Key + "-ornaments", style, true) : null;
 
         // A bundled texture's pixels, top row first: four bytes each, or only the red one for a
         // mask. Read once per texture; a missing or wrong-sized texture gives null.
-        static byte[] Input(string name, PlateStyle style, bool mask)
+        static byte[] TexturePixels(string name, PlateStyle style, bool mask)
         {
             // Null results are cached too, so a missing texture is looked for and logged only
             // once.
-            if (inputs.TryGetValue(name, out byte[] cached)) return cached;
-            byte[] layout = null;
+            if (texturePixels.TryGetValue(name, out byte[] cached)) return cached;
+            byte[] bytes = null;
             try
             {
                 Texture2D texture = bundle ? bundle.LoadAsset<Texture2D>(name) : null;
@@ -201,7 +201,7 @@ namespace ShipwrightAndTransport
                     // A texture that isn't readable throws here, and the catch below turns that
                     // into null.
                     Color32[] pixels = texture.GetPixels32();   // bottom row first, like the texture
-                    layout = new byte[width * height * (mask ? 1 : 4)];
+                    bytes = new byte[width * height * (mask ? 1 : 4)];
                     for (int y = 0; y < height; y++)
                     {
                         // Rows are flipped so output row 0 is the top: at height 420, y 0 reads
@@ -213,13 +213,13 @@ namespace ShipwrightAndTransport
                             int at = y * width + x;
                             // A mask keeps one byte per pixel, the red one; otherwise each pixel
                             // takes four bytes, in RGBA order.
-                            if (mask) layout[at] = pixel.r;
+                            if (mask) bytes[at] = pixel.r;
                             else
                             {
-                                layout[at * 4] = pixel.r;
-                                layout[at * 4 + 1] = pixel.g;
-                                layout[at * 4 + 2] = pixel.b;
-                                layout[at * 4 + 3] = pixel.a;
+                                bytes[at * 4] = pixel.r;
+                                bytes[at * 4 + 1] = pixel.g;
+                                bytes[at * 4 + 2] = pixel.b;
+                                bytes[at * 4 + 3] = pixel.a;
                             }
                         }
                     }
@@ -228,13 +228,13 @@ namespace ShipwrightAndTransport
             catch (Exception e)
             {
                 Log.Error("Plates: reading the bundle's " + name + " failed: " + e.Message);
-                layout = null;
+                bytes = null;
             }
-            inputs[name] = layout;
-            return layout;
+            texturePixels[name] = bytes;
+            return bytes;
         }
 
-        static readonly Dictionary<string, byte[]> inputs = new Dictionary<string, byte[]>();
+        static readonly Dictionary<string, byte[]> texturePixels = new Dictionary<string, byte[]>();
     }
 
     // Before the directory's Start: moves the plates' materials onto the game's Standard shader and

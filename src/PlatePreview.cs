@@ -221,12 +221,10 @@ namespace ShipwrightAndTransport
                 Shader sh = Shader.Find(name);
                 if (!sh) continue;
                 Log.Info("Plate picture shader: " + name + ".");
-                Material m = new Material(sh) { name = "Shipwright plate picture" };
-                return m;
+                return new Material(sh) { name = "Shipwright plate picture" };
             }
             Log.Warn("Plate picture: no transparent unlit shader found; using Standard.");
-            Material fallback = new Material(Shader.Find("Standard")) { name = "Shipwright plate picture" };
-            return fallback;
+            return new Material(Shader.Find("Standard")) { name = "Shipwright plate picture" };
         }
 
         // ---- one picture -------------------------------------------------------------

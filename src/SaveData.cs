@@ -310,7 +310,7 @@ namespace ShipwrightAndTransport
             if (save.nextCopy < 1) save.nextCopy = 1;
             if (save.parkingField != 0 && save.parkingField != 1) save.parkingField = 0;
             // Keeps bits 0 to 2 only: 13 becomes 5.
-            save.visitedRegions &= 7;
+            save.visitedRegions &= PlateRegions.AllRegions;
 
             foreach (TransportRecord transport in save.transports)
             {

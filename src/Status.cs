@@ -56,24 +56,24 @@ namespace ShipwrightAndTransport
         private static void WriteShipyards(StringBuilder text, List<OwnedShip> ships)
         {
             Shipyard[] loaded = Shipyards.Loaded();
-            foreach (ShipyardInfo table in Shipyards.Table)
+            foreach (ShipyardInfo info in Shipyards.Table)
             {
-                text.Append("  shipyard ").Append(table.Name).Append(", ").Append(Money.Names[table.Currency]);
-                if (!Shipyards.Present(table))
+                text.Append("  shipyard ").Append(info.Name).Append(", ").Append(Money.Names[info.Currency]);
+                if (!Shipyards.Present(info))
                 {
-                    text.AppendLine(table.Wharf ? ": a trade office's wharf (EconomyOverhaul), not standing"
+                    text.AppendLine(info.Wharf ? ": a trade office's wharf (EconomyOverhaul), not standing"
                                                 : ": needs Old Chronian, not installed");
                     continue;
                 }
                 Shipyard yard = null;
                 foreach (Shipyard found in loaded)
-                    if (Shipyards.InfoOf(found) == table) { yard = found; break; }
+                    if (Shipyards.InfoOf(found) == info) { yard = found; break; }
                 if (yard == null) { text.AppendLine(": not loaded"); continue; }
 
                 text.Append(": loaded");
                 // A region that differs from the table's currency is only reported, never
                 // corrected.
-                if (yard.region != table.Currency) text.Append(", but its currency index is ").Append(yard.region);
+                if (yard.region != info.Currency) text.Append(", but its currency index is ").Append(yard.region);
 
                 List<string> inArea = new List<string>();
                 foreach (GameObject boat in Shipyards.BoatsInArea(yard))
@@ -94,10 +94,10 @@ namespace ShipwrightAndTransport
             {
                 // A null place means no ship ever reads as here, only as elsewhere or on its way.
                 ShipFacts facts = Ships.Facts(ship, null);
-                Where here = Whereabouts.Decide(facts, null);
+                Where where = Whereabouts.Decide(facts, null);
                 text.Append("    ").Append(ship.Name).Append(" (save index ").Append(ship.Index).Append(", ")
                     .Append(ship.Boat ? ship.Boat.name : "not built yet").Append("): ")
-                    .Append(Whereabouts.Line(here, facts)).Append(" [row note \"").Append(Whereabouts.Note(here, facts)).Append("\"");
+                    .Append(Whereabouts.Line(where, facts)).Append(" [row note \"").Append(Whereabouts.Note(where, facts)).Append("\"");
                 if (facts.NearestPort != null)
                     text.Append("; ").Append(facts.NearestPort).Append(' ').Append(facts.NearestPortMiles.ToString("0.0", Invariant)).Append(" miles");
                 if (facts.RopeTied) text.Append("; rope tied");

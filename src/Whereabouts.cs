@@ -73,7 +73,7 @@ namespace ShipwrightAndTransport
                 // Under one mile reads "near" the port; from one mile on, the distance is spelled
                 // out by Miles.Text.
                 case Where.AtSea: return f.NearestPort == null ? ""
-                                        : f.NearestPortMiles < 1f ? "near " + f.NearestPort
+                                        : f.NearestPortMiles < AtSeaNearMiles ? "near " + f.NearestPort
                                                                   : Miles.Text(f.NearestPortMiles) + " from " + f.NearestPort;
                 default: return "";
             }

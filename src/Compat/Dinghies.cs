@@ -37,12 +37,12 @@ namespace ShipwrightAndTransport.Compat
                 foreach (var item in all)
                 {
                     var davits = item as Component;
-                    var beam = davits ? boat.GetValue(davits) as GameObject : null;
-                    if (!beam) continue;
+                    var dinghy = davits ? boat.GetValue(davits) as GameObject : null;
+                    if (!dinghy) continue;
                     // A match is davits or their dinghy under the ship, or the ship under the
                     // dinghy.
-                    if (davits.transform.IsChildOf(ship.transform) || beam.transform.IsChildOf(ship.transform)
-                        || ship.transform.IsChildOf(beam.transform))
+                    if (davits.transform.IsChildOf(ship.transform) || dinghy.transform.IsChildOf(ship.transform)
+                        || ship.transform.IsChildOf(dinghy.transform))
                         return true;
                 }
             }

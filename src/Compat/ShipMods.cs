@@ -124,13 +124,13 @@ namespace ShipwrightAndTransport.Compat
                 var stays = AccessTools.Field(registry, "Stays")?.GetValue(reg) as IEnumerable;
                 var all = AccessTools.Field(registry, "Parts")?.GetValue(reg) as IEnumerable;
                 var aux = AccessTools.Field(registry, "AuxiliaryObjects")?.GetValue(reg) as IEnumerable<GameObject>;
-                var masts = stay != null ? AccessTools.Field(stay, "Mount") : null;
-                var walks = stay != null ? AccessTools.Field(stay, "WalkObject") : null;
+                var mountField = stay != null ? AccessTools.Field(stay, "Mount") : null;
+                var walkField = stay != null ? AccessTools.Field(stay, "WalkObject") : null;
                 var root = original.GetComponent<BoatRefs>();
                 var copyRoot = template.GetComponent<BoatRefs>();
                 var custom = original.GetComponent<BoatCustomParts>();
                 var copyCustom = template.GetComponent<BoatCustomParts>();
-                if (stays == null || all == null || aux == null || masts == null || walks == null
+                if (stays == null || all == null || aux == null || mountField == null || walkField == null
                     || !root || !copyRoot || !custom || !copyCustom)
                 {
                     Log.Warn("MoreSailwindSails changed; copies of " + template.name + " may not be admitted at a shipyard.");
@@ -146,9 +146,9 @@ namespace ShipwrightAndTransport.Compat
                 var stayObjects = new List<GameObject>(aux);
                 foreach (var value in stays)
                 {
-                    var mast = masts.GetValue(value) as Mast;
+                    var mast = mountField.GetValue(value) as Mast;
                     if (mast) stayObjects.Add(mast.gameObject);
-                    var walk = walks.GetValue(value) as GameObject;
+                    var walk = walkField.GetValue(value) as GameObject;
                     if (!ReferenceEquals(walk, null)) stayObjects.Add(walk);
                 }
                 var deck = CopyEngine.DeckOf(original);
