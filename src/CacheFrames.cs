@@ -25,14 +25,14 @@ namespace ShipwrightAndTransport
                 return;
             }
             bool holding = GameAccess.CacheHoldsItems(items);
-            CacheFrame memory = Of(index);
+            CacheFrame frame = Of(index);
             // A frame is added only when items are held and none exists. An existing frame keeps
             // its old rotation.
-            if (memory != null && !holding)
+            if (frame != null && !holding)
             {
-                State.Save.cacheFrames.Remove(memory);
+                State.Save.cacheFrames.Remove(frame);
             }
-            else if (memory == null && holding)
+            else if (frame == null && holding)
             {
                 Set(index, true, rotation);
             }

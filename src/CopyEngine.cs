@@ -28,7 +28,7 @@ namespace ShipwrightAndTransport
         private static Dictionary<int, int> SaveOwners;
 
         // The hull's custom paint materials, given a per-copy instance at each spawn.
-        private static readonly System.Type PaintType = typeof(SaveableObject).Assembly.GetType("BoatCustomColors");
+        private static readonly Type PaintType = typeof(SaveableObject).Assembly.GetType("BoatCustomColors");
         private static readonly FieldInfo[] PaintMaterials = PaintType == null ? new FieldInfo[0]
             : Array.FindAll(PaintType.GetFields(BindingFlags.Public | BindingFlags.Instance),
                 f => f.FieldType == typeof(Material) && f.Name.StartsWith("painted", StringComparison.Ordinal));
@@ -256,14 +256,14 @@ namespace ShipwrightAndTransport
             try
             {
                 var cam = BoatCamera.instance;
-                var getSets = AccessTools.Field(typeof(BoatCamera), "splashAnimSets");
+                var setsField = AccessTools.Field(typeof(BoatCamera), "splashAnimSets");
                 var set = go.transform.Find("anim splash set");
-                if (!cam || getSets == null || !set) return;
-                if (!(getSets.GetValue(cam) is Transform[] sets) || Array.IndexOf(sets, set) >= 0) return;
+                if (!cam || setsField == null || !set) return;
+                if (!(setsField.GetValue(cam) is Transform[] sets) || Array.IndexOf(sets, set) >= 0) return;
                 var list = new Transform[sets.Length + 1];
                 sets.CopyTo(list, 0);
                 list[list.Length - 1] = set;
-                getSets.SetValue(cam, list);
+                setsField.SetValue(cam, list);
             }
             catch (Exception e) { Log.Warn($"Copies: the splash set was not registered: {e.Message}"); }
         }
@@ -295,8 +295,8 @@ namespace ShipwrightAndTransport
                 if (refs && refs.walkCol) refs.walkCol.gameObject.SetActive(false);
                 var ropes = go.GetComponent<BoatMooringRopes>();
                 if (ropes && ropes.anchor) ropes.anchor.gameObject.SetActive(false);
-                var save = go.GetComponent<SaveableObject>();
-                if (save) save.extraSetting = false;
+                var saveable = go.GetComponent<SaveableObject>();
+                if (saveable) saveable.extraSetting = false;
                 go.SetActive(false);
             }
             var current = SaveLoadManager.instance ? SaveLoadManager.instance.GetCurrentObjects() : null;
@@ -347,8 +347,8 @@ namespace ShipwrightAndTransport
             if (!manager || State.Save.copies.Count == 0) return null;
             var objects = (SaveableObject[])CurrentObjects.GetValue(manager);
             var prefabs = (List<SaveablePrefab>)CurrentPrefabs.GetValue(manager);
-            var filmed = (SaveableObject[])objects.Clone();
-            for (int i = FirstIndex; i < filmed.Length; i++) filmed[i] = null;
+            var filteredObjects = (SaveableObject[])objects.Clone();
+            for (int i = FirstIndex; i < filteredObjects.Length; i++) filteredObjects[i] = null;
             var owners = ItemOwners(objects, prefabs);
             LeaveForTheirCrates(prefabs, owners);
             var filteredPrefabs = new List<SaveablePrefab>(prefabs.Count);
@@ -357,7 +357,7 @@ namespace ShipwrightAndTransport
             RealObjects = objects;
             RealPrefabs = prefabs;
             SaveOwners = owners;
-            CurrentObjects.SetValue(manager, filmed);
+            CurrentObjects.SetValue(manager, filteredObjects);
             CurrentPrefabs.SetValue(manager, filteredPrefabs);
             return new object[] { objects, prefabs };
         }
@@ -376,10 +376,10 @@ namespace ShipwrightAndTransport
                     foreach (var q in prefabs)
                         if (q) byId[q.instanceId] = q;
                 }
-                SaveablePrefab c = null;
-                var crate = p.currentCrateId != 0 && p.currentCrateId != p.instanceId && byId.TryGetValue(p.currentCrateId, out c) && c;
-                var kept = CrateRule.LeavingParent(p.GetParentObject(), 0, crate, crate ? c.GetParentObject() : 0);
-                if (kept.HasValue) moves.Add(new KeyValuePair<SaveablePrefab, int>(p, kept.Value));
+                SaveablePrefab crate = null;
+                var crateInWorld = p.currentCrateId != 0 && p.currentCrateId != p.instanceId && byId.TryGetValue(p.currentCrateId, out crate) && crate;
+                var newParent = CrateRule.LeavingParent(p.GetParentObject(), 0, crateInWorld, crateInWorld ? crate.GetParentObject() : 0);
+                if (newParent.HasValue) moves.Add(new KeyValuePair<SaveablePrefab, int>(p, newParent.Value));
             }
             if (moves.Count == 0) return;
             var names = new List<string>();
@@ -499,8 +499,8 @@ namespace ShipwrightAndTransport
                     if (data != null)
                         foreach (var d in data) if (d.sceneIndex == index) own = d;
                     if (own == null) { BackToStorage(copy); continue; }
-                    var anchor = FloatingOriginManager.instance ? FloatingOriginManager.instance.outCurrentOffset : Vector3.zero;
-                    var boat = Spawn(copy, (Vector3)own.position + anchor, (Quaternion)own.rotation, fresh: false);
+                    var offset = FloatingOriginManager.instance ? FloatingOriginManager.instance.outCurrentOffset : Vector3.zero;
+                    var boat = Spawn(copy, (Vector3)own.position + offset, (Quaternion)own.rotation, fresh: false);
                     if (!boat) { copy.spawned = true; continue; }
                     Plugin.Instance.StartCoroutine(LoadAfterStart(copy, boat, data, items));
                 }
@@ -594,10 +594,10 @@ namespace ShipwrightAndTransport
                 var refs = go.GetComponent<BoatRefs>();
                 if (refs && refs.walkCol) PlaceDeck(refs.walkCol, template, copy.k);
                 // The deck's bilge pumps work on the copy's own damage.
-                var body = go.GetComponent<BoatDamage>();
-                if (refs && refs.walkCol && body)
+                var damage = go.GetComponent<BoatDamage>();
+                if (refs && refs.walkCol && damage)
                     foreach (var pump in refs.walkCol.GetComponentsInChildren<BilgePump>(true))
-                        pump.damage = body;
+                        pump.damage = damage;
                 Register(go);
                 ShipMods.AfterActivation(go, copy.hull);
                 var boat = go.GetComponent<PurchasableBoat>();
@@ -636,7 +636,7 @@ namespace ShipwrightAndTransport
         private static readonly FieldInfo CurrentPrefabs = AccessTools.Field(typeof(SaveLoadManager), "currentPrefabs");
 
         // The save data's constructor takes the extra dirt textures only where the game has them.
-        private static readonly System.Reflection.ConstructorInfo ObjectDataConstructor = typeof(SaveObjectData).GetConstructors()[0];
+        private static readonly ConstructorInfo ObjectDataConstructor = typeof(SaveObjectData).GetConstructors()[0];
         private static readonly bool ConstructorTakesExtraDirt = ObjectDataConstructor.GetParameters().Length == 11;
         private static readonly FieldInfo ExtraDirt = typeof(SaveableObject).GetField("extraTextures");
     }

@@ -37,11 +37,11 @@ namespace ShipwrightAndTransport
             return item.Crate != 0 && item.Crate != item.Id && crates.Contains(item.Crate);
         }
 
-        internal static HashSet<int> FilledCrates(ICollection<int> hers, IEnumerable<Item> items)
+        internal static HashSet<int> FilledCrates(ICollection<int> shipItems, IEnumerable<Item> items)
         {
             var filled = new HashSet<int>();
             foreach (var item in items)
-                if (InCrate(item, hers)) filled.Add(item.Crate);
+                if (InCrate(item, shipItems)) filled.Add(item.Crate);
             return filled;
         }
 
@@ -51,8 +51,8 @@ namespace ShipwrightAndTransport
         /// </summary>
         internal static int? LeavingParent(int parent, int owner, bool crateInWorld, int crateParent)
         {
-            if (owner != 0 || parent < 1000) return null;
-            return crateInWorld && crateParent > 0 && crateParent < 1000 ? crateParent : -1;
+            if (owner != 0 || parent < CopyEngine.FirstIndex) return null;
+            return crateInWorld && crateParent > 0 && crateParent < CopyEngine.FirstIndex ? crateParent : -1;
         }
     }
 }

@@ -74,22 +74,22 @@ namespace ShipwrightAndTransport {
                 if (loaded == null) {
                     return;
                 }
-                var byIndex = new Dictionary<int, SaveablePrefab>();
+                var byId = new Dictionary<int, SaveablePrefab>();
                 foreach (SaveablePrefab p in loaded) {
                     if (p) {
-                        byIndex[p.instanceId] = p; // newest instance wins when a stale copy lingers
+                        byId[p.instanceId] = p; // newest instance wins when a stale copy lingers
                     }
                 }
                 int fixedUp = 0;
                 int held = 0;
                 var left = new List<string>();
                 string failed = null;
-                foreach (int index in __state) {
+                foreach (int instanceId in __state) {
                     try {
                         SaveablePrefab cargo;
                         // Items come in by instance id, while crate and item are looked up among
                         // the live prefabs.
-                        if (!byIndex.TryGetValue(index, out cargo) || cargo.currentCrateId == 0) {
+                        if (!byId.TryGetValue(instanceId, out cargo) || cargo.currentCrateId == 0) {
                             continue; // untouched, or gone from the world (nothing to do)
                         }
                         ShipItem item = cargo.GetComponent<ShipItem>();
@@ -99,7 +99,7 @@ namespace ShipwrightAndTransport {
                         SaveablePrefab crate = null;
                         // A crate id equal to the item's own id counts as no crate in the world,
                         // so the item is released rather than put inside itself.
-                        bool crateInWorld = cargo.currentCrateId != index && byIndex.TryGetValue(cargo.currentCrateId, out crate) && crate;
+                        bool crateInWorld = cargo.currentCrateId != instanceId && byId.TryGetValue(cargo.currentCrateId, out crate) && crate;
                         CrateInventory inventory = crateInWorld ? crate.GetComponent<CrateInventory>() : null;
                         switch (StepFor(crateInWorld, inventory != null)) {
                         case CrateStep.Insert:

@@ -165,8 +165,8 @@ namespace ShipwrightAndTransport
             body.useGravity = false;
             trigger.AddComponent<DropArea>().Shipyard = shipyard;
             Sign.Build(root.transform);
-            Vector3 toDelta = root.transform.position - documents.position;
-            Log.Info("Drop area built at " + shipyard + ": " + toDelta.ToString("F2") +
+            Vector3 offset = root.transform.position - documents.position;
+            Log.Info("Drop area built at " + shipyard + ": " + offset.ToString("F2") +
                 " from the documents '" + PathOf(documents) + "' (" +
                 documentsFound + " documents object(s) for this shipyard, " +
                 "active " + documents.gameObject.activeInHierarchy + "); " +

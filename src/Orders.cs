@@ -53,7 +53,7 @@ namespace ShipwrightAndTransport
         {
             // One order per shipyard is kept by RefusalToOrder, so the first match is the only
             // one.
-            return State.Save.orders.Find(delegate (OrderRecord o) { return o.shipyard == shipyard; });
+            return State.Save.orders.Find(o => o.shipyard == shipyard);
         }
 
         /// <summary>A hull's price, built copy or original.</summary>
@@ -65,7 +65,7 @@ namespace ShipwrightAndTransport
                 return template.Price;
             }
             PurchasableBoat boat = Ships.OriginalBoat(hull);
-            return (bool)boat ? boat.price : 0;
+            return boat ? boat.price : 0;
         }
 
         internal static int Missing(OrderRecord order)
@@ -127,7 +127,7 @@ namespace ShipwrightAndTransport
         {
             // Every open order takes a number when it completes, so they are counted too. At
             // nextCopy 100, three open orders pass (103) and four are refused.
-            return nextCopy + openOrders <= 103;
+            return nextCopy + openOrders <= CopyEngine.MaxCopies;
         }
 
         internal static bool Place(Shipyard yard, ShipyardInfo info, int hull, string typed, out int built)
@@ -207,7 +207,7 @@ namespace ShipwrightAndTransport
                 return;
             }
             SaveablePrefab saved = item.GetComponent<SaveablePrefab>();
-            if ((bool)saved && Compat.EconomyOverhaul.IsFinanced(saved.instanceId))
+            if (saved && Compat.EconomyOverhaul.IsFinanced(saved.instanceId))
             {
                 Notify.Show("That is financed cargo.", 0f);
                 return;
@@ -253,13 +253,13 @@ namespace ShipwrightAndTransport
             {
                 return;
             }
-            double now1 = GameClock.Hours;
+            double hour = GameClock.Hours;
             bool instant = Instant;
             // Copied, because Complete removes orders from the list.
             foreach (OrderRecord order in State.Save.orders.ToArray())
             {
-                order.readyHour = ReadyHour(order.readyHour, now1, instant);
-                if (Building(order) && now1 >= order.readyHour)
+                order.readyHour = ReadyHour(order.readyHour, hour, instant);
+                if (Building(order) && hour >= order.readyHour)
                 {
                     Complete(order);
                 }

@@ -14,8 +14,8 @@ namespace ShipwrightAndTransport
             var registry = (SaveableObject[])Objects.GetValue(__instance);
             // The array only grows: a null or already 2048-long array is left as it is. Copying
             // keeps every existing entry at its index.
-            if (registry == null || registry.Length >= 2048) return;
-            var bigger = new SaveableObject[2048];
+            if (registry == null || registry.Length >= CopyEngine.RegistrySize) return;
+            var bigger = new SaveableObject[CopyEngine.RegistrySize];
             registry.CopyTo(bigger, 0);
             Objects.SetValue(__instance, bigger);
         }

@@ -409,8 +409,7 @@ namespace ShipwrightAndTransport
                 Sailing.Voyages.CaptureForSave();
                 State.Save.turnCircles = Sailing.TurnCircle.Capture();
                 CopyEngine.CaptureForSave();
-                string json = SaveJson.Write(State.Save);
-                GameState.modData[State.Key] = json;
+                GameState.modData[State.Key] = SaveJson.Write(State.Save);
                 Log.Debug("saved (data version " + State.Save.version + ", " + State.Save.names.Count + " typed names)");
             }
             catch (Exception e) { Log.Error("Saving Shipwright's data failed: " + e); }

@@ -16,7 +16,7 @@ namespace ShipwrightAndTransport
         private static MethodBase TargetMethod()
         {
             return AccessTools.EnumeratorMoveNext(
-                AccessTools.Method(typeof(SaveLoadManager), "DoSaveGame", null, null));
+                AccessTools.Method(typeof(SaveLoadManager), "DoSaveGame"));
         }
 
         private static AccessTools.FieldRef<SaveLoadManager, bool> BusyField()

@@ -64,26 +64,26 @@ namespace ShipwrightAndTransport
 
             if (saveables != null)
             {
-                foreach (SaveableObject save in saveables)
+                foreach (SaveableObject saveable in saveables)
                 {
                     // Only entries with a sceneIndex above 0 and extraSetting set are looked at.
-                    if (!save || save.sceneIndex <= 0 || !save.extraSetting) continue;
+                    if (!saveable || saveable.sceneIndex <= 0 || !saveable.extraSetting) continue;
 
-                    PurchasableBoat boat = save.GetComponent<PurchasableBoat>();
+                    PurchasableBoat boat = saveable.GetComponent<PurchasableBoat>();
 
                     // Houses, and objects without BoatRefs, aren't ships here.
-                    if (!boat || boat.isHouse || !save.GetComponent<BoatRefs>()) continue;
+                    if (!boat || boat.isHouse || !saveable.GetComponent<BoatRefs>()) continue;
 
                     // Rented ships are left out of the list and only collected when a list is
                     // passed in.
-                    if (Compat.EconomyOverhaul.IsRented(save.sceneIndex))
+                    if (Compat.EconomyOverhaul.IsRented(saveable.sceneIndex))
                     {
                         if (rented != null) rented.Add(boat);
 
                         continue;
                     }
 
-                    owned.Add(Describe(save.sceneIndex, boat));
+                    owned.Add(Describe(saveable.sceneIndex, boat));
                 }
             }
 
@@ -151,12 +151,12 @@ namespace ShipwrightAndTransport
         /// </summary>
         internal static PurchasableBoat BoatOf(int index)
         {
-            SaveLoadManager save = SaveLoadManager.instance;
+            SaveLoadManager manager = SaveLoadManager.instance;
 
             // Indexes 0 and below never name a ship.
-            if (!save || index <= 0) return null;
+            if (!manager || index <= 0) return null;
 
-            SaveableObject[] objects = save.GetCurrentObjects();
+            SaveableObject[] objects = manager.GetCurrentObjects();
 
             // sceneIndex is used as a position in GetCurrentObjects; anything past its end gives
             // null.
@@ -170,10 +170,10 @@ namespace ShipwrightAndTransport
 
         internal static int IndexOf(Component boat)
         {
-            SaveableObject save = boat ? boat.GetComponent<SaveableObject>() : null;
+            SaveableObject saveable = boat ? boat.GetComponent<SaveableObject>() : null;
 
             // -1 when the object has no SaveableObject.
-            return save ? save.sceneIndex : -1;
+            return saveable ? saveable.sceneIndex : -1;
         }
 
         /// <summary>

@@ -101,7 +101,7 @@ namespace ShipwrightAndTransport
             }
 
             paint = new Texture2D(W, H, TextureFormat.RGBA32, true);
-            Color32 gold = (Color32)Colour(0xa97c50);
+            Color32 gold = Colour(0xa97c50);
             Color32 border = new Color32(36, 20, 8, 230);
             Color32 ground = new Color32(28, 16, 6, 255);
             Color32[] px = new Color32[W * H];

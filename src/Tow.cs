@@ -358,14 +358,14 @@ namespace ShipwrightAndTransport {
                 return 0;
             }
             List<SaveablePrefab> loaded = SaveLoadManager.instance ? SaveLoadManager.instance.GetCurrentPrefabs() : null;
-            var byIndex = new Dictionary<int, SaveablePrefab>();
+            var byId = new Dictionary<int, SaveablePrefab>();
             var inCrates = new List<SaveablePrefab>();
             if (loaded != null) {
                 foreach (SaveablePrefab prefab in loaded) {
                     if (!prefab) {
                         continue;
                     }
-                    byIndex[prefab.instanceId] = prefab;
+                    byId[prefab.instanceId] = prefab;
                     if (CrateRule.InCrate(new CrateRule.Item(prefab.instanceId, 0, prefab.currentCrateId), crates)) {
                         inCrates.Add(prefab);
                     }
@@ -378,7 +378,7 @@ namespace ShipwrightAndTransport {
                     continue;
                 }
                 SaveablePrefab crate;
-                CrateInventory inventory = byIndex.TryGetValue(prefab.currentCrateId, out crate) && crate ? crate.GetComponent<CrateInventory>() : null;
+                CrateInventory inventory = byId.TryGetValue(prefab.currentCrateId, out crate) && crate ? crate.GetComponent<CrateInventory>() : null;
                 if (inventory) {
                     // The item is withdrawn only when its crate is live. It is destroyed either
                     // way.

@@ -13,7 +13,7 @@ namespace ShipwrightAndTransport
         /// Both convert held contents to weight: 100 energy in a soup adds 100 / 20 = 5, and 10 of
         /// tea or salt adds 10 * 0.1 = 1.
         /// </summary>
-        private const float EnergyPerKilo = 20f, SaltedFoodPerKilo = 0.1f;
+        private const float EnergyPerPound = 20f, PoundsPerTeaOrSalt = 0.1f;
 
         /// <summary>
         /// Private game members found by name. A null here sends ShipMass to the rigidbody
@@ -37,7 +37,7 @@ namespace ShipwrightAndTransport
             if (!bm || SelfMass == null) return rb ? rb.mass : 0f;
             try
             {
-                var kg = (float)SelfMass.GetValue(bm) + (PartsMass != null ? (float)PartsMass.GetValue(bm) : 0f);
+                var pounds = (float)SelfMass.GetValue(bm) + (PartsMass != null ? (float)PartsMass.GetValue(bm) : 0f);
                 var parts = boat.GetComponent<BoatCustomParts>();
                 if (parts && parts.availableParts != null)
                     foreach (var part in parts.availableParts)
@@ -45,7 +45,7 @@ namespace ShipwrightAndTransport
                         // Only a part's active option weighs, and a part with none adds nothing.
                         var option = part?.GetActiveOption();
                         if (!option) continue;
-                        kg += option.mass;
+                        pounds += option.mass;
                         var mast = option.GetComponent<Mast>();
                         if (mast && mast.sails != null && SailMass != null)
                             foreach (var sail in mast.sails)
@@ -53,10 +53,10 @@ namespace ShipwrightAndTransport
                                 var comp = sail ? sail.GetComponent<Sail>() : null;
                                 // The game's own GetSailMass gives each sail's weight. An
                                 // exception thrown inside it arrives wrapped and is caught below.
-                                if (comp) kg += (float)SailMass.Invoke(bm, new object[] { comp });
+                                if (comp) pounds += (float)SailMass.Invoke(bm, new object[] { comp });
                             }
                     }
-                return kg;
+                return pounds;
             }
             catch (Exception ex)
             {
@@ -71,16 +71,16 @@ namespace ShipwrightAndTransport
         // items cached aboard it, each with whatever it holds.
         internal static float CargoPounds(int index, BoatLocalItems cache = null)
         {
-            double kg = 0;
-            var aboard = SaveLoadManager.instance ? SaveLoadManager.instance.GetCurrentPrefabs() : null;
+            double pounds = 0;
+            var spawned = SaveLoadManager.instance ? SaveLoadManager.instance.GetCurrentPrefabs() : null;
             // Only a positive index is matched against scene items. Cached items below are still
             // counted.
-            if (index > 0 && aboard != null)
-                foreach (var prefab in aboard)
+            if (index > 0 && spawned != null)
+                foreach (var prefab in spawned)
                 {
                     var item = prefab && prefab.GetParentObject() == index ? prefab.GetComponent<ShipItem>() : null;
                     if (item)
-                        kg += ItemPounds(item, item.amount, item.health, item.GetComponent<ShipItemSoup>());
+                        pounds += ItemPounds(item, item.amount, item.health, item.GetComponent<ShipItemSoup>());
                 }
             var cached = cache ? cache.GetCachedItems() : null;
             if (cached != null)
@@ -89,28 +89,28 @@ namespace ShipwrightAndTransport
                     var prefab = data != null ? Storage.PrefabOf(data.prefabIndex) : null;
                     var item = prefab ? prefab.GetComponent<ShipItem>() : null;
                     // Cached items pass no soup, so a cached soup's water and energy add nothing.
-                    if (item) kg += ItemPounds(item, data.itemAmount, data.itemHealth, null);
+                    if (item) pounds += ItemPounds(item, data.itemAmount, data.itemHealth, null);
                 }
-            return (float)kg;
+            return (float)pounds;
         }
 
         // One item's own weight and whatever it holds.
         private static float ItemPounds(ShipItem item, float amount, float health, ShipItemSoup soup)
         {
-            var kg = item.mass;
+            var pounds = item.mass;
             var crate = item as ShipItemCrate;
             var contained = crate ? crate.GetContainedPrefab() : null;
             var inside = contained ? contained.GetComponent<ShipItem>() : null;
             // A crate weighs its own mass plus its contents' mass times the amount.
-            if (inside) kg += inside.mass * amount;
-            if (item.GetComponent<ShipItemBottle>()) kg += health;
+            if (inside) pounds += inside.mass * amount;
+            if (item.GetComponent<ShipItemBottle>()) pounds += health;
             if (item.GetComponent<ShipItemTea>() || item.GetComponent<ShipItemSalt>())
-                kg += amount * SaltedFoodPerKilo;
+                pounds += amount * PoundsPerTeaOrSalt;
             if (soup)
-                kg += soup.currentWater + soup.currentEnergy / EnergyPerKilo
-                    + soup.currentUncookedEnergy / EnergyPerKilo;
+                pounds += soup.currentWater + soup.currentEnergy / EnergyPerPound
+                    + soup.currentUncookedEnergy / EnergyPerPound;
             // Clamped so no item ever lowers the total.
-            return Math.Max(0f, kg);
+            return Math.Max(0f, pounds);
         }
 
         internal static string Text(float massLb, float cargoLb)
