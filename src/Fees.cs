@@ -142,7 +142,7 @@ namespace ShipwrightAndTransport
         /// and negative days owe nothing.
         /// </summary>
         internal static int StorageDue(int days, int daily) =>
-            (int)Math.Min((long)int.MaxValue, Math.Max(0L, (long)days * daily));
+            (int)Math.Min(int.MaxValue, Math.Max(0L, (long)days * daily));
 
         /// <summary>
         /// 50% of the price of building elsewhere.
@@ -166,7 +166,7 @@ namespace ShipwrightAndTransport
         /// Net sale: ship + cargo - storage fee due.
         /// </summary>
         internal static int SaleNet(int ship, int cargo, int due) =>
-            (int)Math.Max(-2147483648L, Math.Min(2147483647L, (long)ship + cargo - due));
+            (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, (long)ship + cargo - due));
 
         /// <summary>
         /// 10 m over 50 miles at 0.6 gives 300 units.

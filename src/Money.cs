@@ -48,7 +48,7 @@ namespace ShipwrightAndTransport
             // The balance is checked first, so paying never leaves it below zero.
             if (PlayerGold.currency[currency] < amount)
             {
-                Notify.Show("Not enough money.", 0f);
+                Notify.Show("Not enough money.");
 
                 return false;
             }

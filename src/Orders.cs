@@ -137,7 +137,7 @@ namespace ShipwrightAndTransport
             string refusal = RefusalToOrder(info, hull);
             if (refusal != null)
             {
-                Notify.Show(refusal, 0f);
+                Notify.Show(refusal);
                 return false;
             }
             int currency = yard.region;
@@ -197,19 +197,19 @@ namespace ShipwrightAndTransport
             OrderRecord order = OrderAt(shipyard);
             if (order == null)
             {
-                Notify.Show("No order at this shipyard.", 0f);
+                Notify.Show("No order at this shipyard.");
                 return;
             }
             /* Mission cargo is spoken for, and financed cargo is paying off a loan. */
             if (good.GetAssignedMission() != null)
             {
-                Notify.Show("That is mission cargo.", 0f);
+                Notify.Show("That is mission cargo.");
                 return;
             }
             SaveablePrefab saved = item.GetComponent<SaveablePrefab>();
             if (saved && Compat.EconomyOverhaul.IsFinanced(saved.instanceId))
             {
-                Notify.Show("That is financed cargo.", 0f);
+                Notify.Show("That is financed cargo.");
                 return;
             }
             int which = Array.IndexOf(Goods, item.name);
@@ -217,7 +217,7 @@ namespace ShipwrightAndTransport
             // A build already running takes nothing more, as does a good whose line is full.
             if (Building(order) || which < 0 || order.delivered[which] >= bill.Amounts[which])
             {
-                Notify.Show("Not needed for this ship.", 0f);
+                Notify.Show("Not needed for this ship.");
                 return;
             }
             order.delivered[which]++;
@@ -228,7 +228,7 @@ namespace ShipwrightAndTransport
             item.DestroyItem();
             if (Missing(order) > 0)
             {
-                Notify.Show("Delivered " + Goods[which] + "\n( " + order.delivered[which] + " / " + bill.Amounts[which] + " )", 0f);
+                Notify.Show("Delivered " + Goods[which] + "\n( " + order.delivered[which] + " / " + bill.Amounts[which] + " )");
                 return;
             }
             // The build clock starts at the last delivery. At hour 1000 with 168 hours it is ready

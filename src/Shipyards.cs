@@ -312,7 +312,7 @@ namespace ShipwrightAndTransport
 
             foreach (Stood stood in standing)
             {
-                UnityEngine.GameObject documents = Compat.EconomyOverhaul.WharfDocuments(stood.House);
+                GameObject documents = Compat.EconomyOverhaul.WharfDocuments(stood.House);
                 ShipyardDocuments anchor = documents ? documents.GetComponent<ShipyardDocuments>() : null;
 
                 // Matched by the document object, not by position, so a nearby shipyard isn't
@@ -469,7 +469,7 @@ namespace ShipwrightAndTransport
                     // rather than sailing.
                     save.transports.Remove(transport);
 
-                    StoredShip item = save.stored.Find(stands => stands.saveIndex == transport.saveIndex);
+                    StoredShip item = save.stored.Find(ship => ship.saveIndex == transport.saveIndex);
 
                     if (item != null) item.dayStored = GameClock.DayOf(transport.departHour);
                 }

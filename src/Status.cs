@@ -48,7 +48,7 @@ namespace ShipwrightAndTransport
                 Log.Info(text.ToString().TrimEnd());
                 // Reached only if every step above succeeded; any throw logs an error and posts no
                 // partial report.
-                Notify.Show("Shipwright status\nwritten to the log.", 0f);
+                Notify.Show("Shipwright status\nwritten to the log.");
             }
             catch (Exception caught) { Log.Error("Status failed: " + caught); }
         }

@@ -6,7 +6,7 @@ namespace ShipwrightAndTransport
 {
     internal static class Storage
     {
-        internal const float BaghlahHull = 27.8f;
+        internal const float BaghlahLength = 27.8f;
 
         internal const string CargoLoading = "Cargo is still loading.";
         internal const string StoreCancelled = "Storing was cancelled.";
@@ -105,7 +105,7 @@ namespace ShipwrightAndTransport
         {
             if (hull == 30)
             {
-                return BaghlahHull;
+                return BaghlahLength;
             }
 
             CapsuleCollider capsule = boat ? boat.GetComponent<CapsuleCollider>() : null;
@@ -119,10 +119,10 @@ namespace ShipwrightAndTransport
             Vector3 scale = boat.transform.localScale;
             // The capsule's direction picks the scale axis along its length. Abs keeps a mirrored
             // scale positive. For example, height 10 with direction 2 and scale.z −1.5 gives 15.
-            float across = capsule.direction == 0 ? scale.x
+            float along = capsule.direction == 0 ? scale.x
                 : capsule.direction == 1 ? scale.y
                     : scale.z;
-            return capsule.height * Mathf.Abs(across);
+            return capsule.height * Mathf.Abs(along);
         }
 
         // Null when the boat can go to storage; otherwise the reason to show.
@@ -143,7 +143,7 @@ namespace ShipwrightAndTransport
 
             BoatLocalItems cache = boat.GetComponent<BoatLocalItems>();
             // The packed cache is searched only for a tow. Otherwise any packed items at all give
-            // CargoLoading at 142.
+            // CargoLoading below.
             int left = FilledCrates(index, tow ? cache : null).Count;
             if (left > 0)
             {
@@ -192,10 +192,10 @@ namespace ShipwrightAndTransport
         // The crates of a ship still holding items, spawned or packed.
         internal static HashSet<int> FilledCrates(int index, BoatLocalItems cache)
         {
-            HashSet<int> filled = new HashSet<int>();
+            HashSet<int> shipItems = new HashSet<int>();
             if (index <= 0)
             {
-                return filled;
+                return shipItems;
             }
             List<CrateRule.Item> all = new List<CrateRule.Item>();
 
@@ -212,7 +212,7 @@ namespace ShipwrightAndTransport
                         all.Add(new CrateRule.Item(s.instanceId, s.GetParentObject(), s.currentCrateId));
                         if (s.GetParentObject() == index)
                         {
-                            filled.Add(s.instanceId);
+                            shipItems.Add(s.instanceId);
                         }
                     }
                 }
@@ -228,12 +228,12 @@ namespace ShipwrightAndTransport
                         // Packed items belong to this ship, so they are given its index as their
                         // parent.
                         all.Add(new CrateRule.Item(item.instanceId, index, item.crateId));
-                        filled.Add(item.instanceId);
+                        shipItems.Add(item.instanceId);
                     }
                 }
             }
 
-            return CrateRule.FilledCrates(filled, all);
+            return CrateRule.FilledCrates(shipItems, all);
         }
 
         // Spawning runs asynchronously after a load, so the crates are
@@ -334,7 +334,7 @@ namespace ShipwrightAndTransport
                 }
             }
 
-            // Clamped as at 84.
+            // Clamped as in CargoValue.
             return (int)System.Math.Min(int.MaxValue, total);
         }
 
@@ -387,7 +387,7 @@ namespace ShipwrightAndTransport
             }
 
             // Reached only when no joint ties another boat to this one.
-            return ShipwrightAndTransport.Compat.Dinghies.Stowed(boat) ? "Unhook the cutter first." : null;
+            return Compat.Dinghies.Stowed(boat) ? "Unhook the cutter first." : null;
         }
 
         private static string Hooked(PurchasableBoat other)
@@ -792,7 +792,7 @@ namespace ShipwrightAndTransport
         // Whether the ship still holds anything: packed items, or spawned ones.
         internal static bool HoldsItems(int index)
         {
-            // Same as 559.
+            // Same as in HoldsFinanced.
             if (index <= 0)
             {
                 return false;
@@ -860,7 +860,7 @@ namespace ShipwrightAndTransport
             }
 
             // The fee is charged only after the rig is read, so a bad rig costs nothing. It is
-            // refunded at 806 if the fleet refuses the ship.
+            // refunded below if the fleet refuses the ship.
             if (due > 0 && !Money.Pay(currency, due))
             {
                 return false;
@@ -970,7 +970,6 @@ namespace ShipwrightAndTransport
             // One physics step with the boat on the cut, then ask the yard for
             // its own admission.
             yield return new WaitForFixedUpdate();
-            // One physics step with the boat on the cut comes before asking the yard to admit it.
             if (!Admit(yard, boat, Ships.NameOf(record.saveIndex)))
             {
                 Notify.Show(AdmitFailed);
@@ -1042,12 +1041,9 @@ namespace ShipwrightAndTransport
                 yield break;
             }
 
-            // Drive the unpacking once the slide is over, so items are not
-            // unpacked somewhere along the way.
-            BoatLocalItems items = boat.GetComponent<BoatLocalItems>();
             // Unpacking is driven only after the slide, so items are not placed while the boat is
             // still moving into the dock.
-            GameAccess.UnpackWhenNear(items);
+            GameAccess.UnpackWhenNear(boat.GetComponent<BoatLocalItems>());
 
             GameAccess.RefreshHorizon(boat);
 

@@ -286,7 +286,7 @@ namespace ShipwrightAndTransport
             string refusal = Storage.RefusalToStore(boat);
             if (refusal != null)
             {
-                Notify.Show(refusal, 0f);
+                Notify.Show(refusal);
                 return;
             }
             int region = GameState.currentShipyard.region;
@@ -318,7 +318,7 @@ namespace ShipwrightAndTransport
             string refusal = Storage.RefusalToStore(boat);
             if (refusal != null)
             {
-                Notify.Show(refusal, 0f);
+                Notify.Show(refusal);
                 return;
             }
             // Run on the plugin, so the store carries on when this menu object is deactivated.

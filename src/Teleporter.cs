@@ -90,8 +90,8 @@ namespace ShipwrightAndTransport
                 {
                     GameAccess.RefreshHorizon(boat);
                     // Waits, at most ten seconds, for the world shift to finish.
-                    float give = Time.realtimeSinceStartup + 10f;
-                    while (GameAccess.WorldShifting() && Time.realtimeSinceStartup < give)
+                    float giveUpAt = Time.realtimeSinceStartup + 10f;
+                    while (GameAccess.WorldShifting() && Time.realtimeSinceStartup < giveUpAt)
                     {
                         yield return null;
                     }

@@ -153,7 +153,7 @@ namespace ShipwrightAndTransport {
             quote.TugFee = Fees.TugFee(quote.LengthM, quote.TugMiles, rate);
             // The tow leg uses the full rate (factor 1), where a move between yards uses 0.6 or
             // 0.8.
-            quote.TowFee = Fees.TransportFee(quote.LengthM, quote.TowMiles, quote.CargoUnits, rate, 1f);
+            quote.TowFee = Fees.TransportFee(quote.LengthM, quote.TowMiles, quote.CargoUnits, rate, Fees.TowPerMetre);
             return quote;
         }
 
@@ -165,7 +165,7 @@ namespace ShipwrightAndTransport {
             }
             string refusal = Refusal(boat);
             if (refusal != null) {
-                Notify.Show(refusal, 0f);
+                Notify.Show(refusal);
                 return false;
             }
             if (!Money.Pay(quote.Currency, quote.Total)) {
@@ -175,7 +175,7 @@ namespace ShipwrightAndTransport {
             // No pickup hour is set here. arriveHour is only the earliest estimate until pickup.
             State.Save.transports.Add(new TransportRecord {
                 saveIndex = index,
-                @from = quote.OrderedAt.Name,
+                from = quote.OrderedAt.Name,
                 to = quote.To.Name,
                 orderedAt = quote.OrderedAt.Name,
                 tow = true,

@@ -117,7 +117,7 @@ namespace ShipwrightAndTransport {
             quote.Arrive = quote.Depart + Fees.SeaHours(quote.Miles, quote.Knots);
             // Ordering from another yard costs 0.8 of the rate, against 0.6 at the ship's own
             // yard.
-            float rateFactor = quote.FromOtherYard ? 0.8f : 0.6f;
+            float rateFactor = quote.FromOtherYard ? Fees.OtherYardPerMetre : Fees.NormalPerMetre;
             quote.TransportFee = Fees.TransportFee(stored.lengthM, quote.Miles, stored.cargoUnits, Money.Rate(currency), rateFactor);
             // Storage is charged through tomorrow, counted from the day the ship was stored.
             quote.StorageFee = Fees.StorageDue(Fees.StorageDays(GameClock.Day + 1, stored.dayStored), Storage.DailyFee(stored, quote.StorageCurrency));
@@ -139,7 +139,7 @@ namespace ShipwrightAndTransport {
                 return false;
             }
             if (Storage.Trading(stored)) {
-                Notify.Show("It trades in the\nfleet.", 0f);
+                Notify.Show("It trades in the\nfleet.");
                 return false;
             }
             Sailing.VoyageJob voyage = null;
@@ -148,7 +148,7 @@ namespace ShipwrightAndTransport {
                 // Every refusal comes before payment, so a refused booking takes no money.
                 string refusal = Sailing.Voyages.ReleaseRefusal(quote.From) ?? Sailing.Voyages.BerthRefusal(stored, quote.From);
                 if (refusal != null) {
-                    Notify.Show(refusal, 0f);
+                    Notify.Show(refusal);
                     return false;
                 }
                 voyage = Sailing.Voyages.PlanJob(stored, quote, yard, out whyCarried);
@@ -160,11 +160,11 @@ namespace ShipwrightAndTransport {
             }
             if (quote.Sails && voyage == null) {
                 Log.Info("Sailing: " + Ships.NameOf(stored.saveIndex) + " is carried instead: " + whyCarried);
-                Notify.Show(CarriedInstead, 0f);
+                Notify.Show(CarriedInstead);
             }
             var booking = new TransportRecord {
                 saveIndex = stored.saveIndex,
-                @from = quote.From.Name,
+                from = quote.From.Name,
                 to = quote.To.Name,
                 orderedAt = quote.OrderedAt.Name,
                 bookedHour = quote.Book,
@@ -194,7 +194,7 @@ namespace ShipwrightAndTransport {
             // Both purses are checked before either is charged. This way a shortfall in one
             // currency never leaves the other one paid.
             if (purse == null || purse[quote.Currency] < quote.TransportFee || purse[quote.StorageCurrency] < quote.StorageFee) {
-                Notify.Show("Not enough money.", 0f);
+                Notify.Show("Not enough money.");
                 return false;
             }
             return Money.Pay(quote.Currency, quote.TransportFee) && Money.Pay(quote.StorageCurrency, quote.StorageFee);
