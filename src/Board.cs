@@ -111,8 +111,8 @@ namespace ShipwrightAndTransport
             // The plainest font, a middle size and scale.
             plateFont = PlateData.Fonts[0].Asset;
             // A size of 10 to start, capped later to what the name fits.
-            plateSize = 3 + 7;
-            plateScale = 2;
+            plateSize = PlateData.DefaultSize;
+            plateScale = PlateData.DefaultScaleStep;
             ShowPlate(index);
         }
 
@@ -179,14 +179,14 @@ namespace ShipwrightAndTransport
             shown.Picture = page.Picture(new Vector3(-0.275f, 0.430f, 0.65f), new Vector3(0.95f, 0.6175f, 0.92743f));
             Vector3 selectorLabel = BoardPage.PriceLabelScale * SelectorScale;
             Vector3 selectorValue = new Vector3(0.01248f, 0.01248f, 0.0104f) * SelectorScale;
-            page.Text(parts.PriceLabel, "Font size", new Vector3(SelectorX, 0.085f, 0.6488f), selectorLabel, 4, 1);
-            shown.Size = page.Text(parts.Value, "", new Vector3(SelectorX, 0.020f, 0.648f), selectorValue, 4, 1);
+            page.Text(parts.PriceLabel, "Font size", new Vector3(SelectorX, 0.085f, 0.6488f), selectorLabel, BoardPage.AnchorMiddleCenter, BoardPage.AlignCenter);
+            shown.Size = page.Text(parts.Value, "", new Vector3(SelectorX, 0.020f, 0.648f), selectorValue, BoardPage.AnchorMiddleCenter, BoardPage.AlignCenter);
             // Previous steps down and sits ArrowStep on the + side of the column, Next steps up on
             // the − side.
             page.Arrow(parts.Previous, new Vector3(SelectorX + ArrowStep, 0.020f, 0.645f), delegate { StepPlateSize(-1); }, SelectorScale);
             page.Arrow(parts.Next, new Vector3(SelectorX - ArrowStep, 0.020f, 0.645f), delegate { StepPlateSize(1); }, SelectorScale);
-            page.Text(parts.PriceLabel, "Plate size", new Vector3(SelectorX, -0.050f, 0.6488f), selectorLabel, 4, 1);
-            shown.Scale = page.Text(parts.Value, "", new Vector3(SelectorX, -0.115f, 0.648f), selectorValue, 4, 1);
+            page.Text(parts.PriceLabel, "Plate size", new Vector3(SelectorX, -0.050f, 0.6488f), selectorLabel, BoardPage.AnchorMiddleCenter, BoardPage.AlignCenter);
+            shown.Scale = page.Text(parts.Value, "", new Vector3(SelectorX, -0.115f, 0.648f), selectorValue, BoardPage.AnchorMiddleCenter, BoardPage.AlignCenter);
             page.Arrow(parts.Previous, new Vector3(SelectorX + ArrowStep, -0.115f, 0.645f), delegate { StepPlateScale(-1); }, SelectorScale);
             page.Arrow(parts.Next, new Vector3(SelectorX - ArrowStep, -0.115f, 0.645f), delegate { StepPlateScale(1); }, SelectorScale);
             // Starts the full-size name plate view (see StartPreview); its
@@ -199,7 +199,7 @@ namespace ShipwrightAndTransport
                     previewLabel.localScale.x * 0.72f, previewLabel.localScale.y * 0.72f,
                     previewLabel.localScale.z);
             }
-            shown.Metres = page.Small("", -0.36f, -0.115f, 3);
+            shown.Metres = page.Small("", -0.36f, -0.115f, BoardPage.AnchorMiddleLeft);
             page.Line(0, "Hang it on any wall.");
             page.Line(1, "A renamed ship");
             page.Line(2, "needs a new plate.");
@@ -233,7 +233,7 @@ namespace ShipwrightAndTransport
             // The stored plateSize is kept and only capped for display. With plateSize 10 and room
             // for 7, this shows 7, and a roomier font later shows 10 again. With room for 0 it
             // still shows 1.
-            return Math.Max(1, Math.Min(plateSize, fits));
+            return Math.Max(PlateData.MinSize, Math.Min(plateSize, fits));
         }
 
         // Only the plate, its size, its price and the font marks: the
@@ -287,7 +287,7 @@ namespace ShipwrightAndTransport
             // step down gives 6, not 9. A step outside 1 to min(24, fits) changes nothing and
             // plays no sound.
             int size = ShownPlateSize(shown.Index, out fits) + step;
-            if (size < 1 || size > Math.Min(24, fits))
+            if (size < PlateData.MinSize || size > Math.Min(PlateData.MaxSize, fits))
             {
                 return;
             }
@@ -378,12 +378,12 @@ namespace ShipwrightAndTransport
             // Cleared first, so a second call returns at once.
             previewing = false;
             LifeSizePlate.Hide();
-            foreach (GameObject board in putAside)
+            foreach (GameObject part in putAside)
             {
                 // A part destroyed meanwhile compares equal to null in Unity and is skipped.
-                if (board != null)
+                if (part != null)
                 {
-                    board.SetActive(true);
+                    part.SetActive(true);
                 }
             }
             putAside.Clear();
@@ -474,9 +474,9 @@ namespace ShipwrightAndTransport
             // whether the board opens.
             Wharves.Refresh();
             FleetKeeping.Check();
-            ShipyardInfo board = Shipyards.InfoOf(yard);
+            ShipyardInfo info = Shipyards.InfoOf(yard);
             // Opening while already open is ignored.
-            if (board == null || !Shipyards.Present(board) || IsOpen)
+            if (info == null || !Shipyards.Present(info) || IsOpen)
             {
                 return;
             }
@@ -494,7 +494,7 @@ namespace ShipwrightAndTransport
                 Instance = parts.Root.AddComponent<Board>();
                 Instance.page = new BoardPage(parts);
             }
-            Instance.Show(documents, yard, board);
+            Instance.Show(documents, yard, info);
         }
 
         private void Show(ShipyardDocuments documents, Shipyard yard, ShipyardInfo info)
@@ -594,8 +594,8 @@ namespace ShipwrightAndTransport
         private static void SetTab(BoardRow row, string text, Vector3 position, bool active, Action clicked)
         {
             row.Text.text = text;
-            ((Component)row.Text).transform.localPosition = position;
-            ((Component)row.Text).transform.localScale = new Vector3(0.008736f, 0.009672f, 0.0124f);
+            row.Text.transform.localPosition = position;
+            row.Text.transform.localScale = new Vector3(0.008736f, 0.009672f, 0.0124f);
             row.Plate.sharedMaterial = active ? parts.Lit : parts.Dark;
             row.Button.Clicked = clicked;
         }
@@ -608,10 +608,10 @@ namespace ShipwrightAndTransport
             picked = selected;
             // Only the styles list, which never pages, fills every row. All other lists show five
             // rows a page.
-            rowsShown = kind == BoardList.Styles && !paging ? parts.Rows.Length : 5;
+            rowsShown = kind == BoardList.Styles && !paging ? parts.Rows.Length : BoardParts.PagedRows;
             // Pages are counted in fives: 12 items make (12 + 4) / 5 = 3 pages, and no items still
             // make 1.
-            int pages = Math.Max(1, (items.Count + 5 - 1) / 5);
+            int pages = Math.Max(1, (items.Count + BoardParts.PagedRows - 1) / BoardParts.PagedRows);
             if (!paging)
             {
                 listPage = 0;
@@ -619,7 +619,7 @@ namespace ShipwrightAndTransport
             else if (selected >= 0)
             {
                 // A selection opens its own page: item 7 is on page 1, counting from 0.
-                listPage = selected / 5;
+                listPage = selected / BoardParts.PagedRows;
             }
             // Keeps listPage valid after a list has shrunk.
             listPage = Mathf.Clamp(listPage, 0, pages - 1);
@@ -665,12 +665,12 @@ namespace ShipwrightAndTransport
         private void TurnPage(int step, int pages)
         {
             // Clamped, so turning past either end does nothing and plays no sound.
-            int page = Mathf.Clamp(listPage + step, 0, pages - 1);
-            if (page == listPage)
+            int newPage = Mathf.Clamp(listPage + step, 0, pages - 1);
+            if (newPage == listPage)
             {
                 return;
             }
-            listPage = page;
+            listPage = newPage;
             parts.PageCount.text = (listPage + 1) + " / " + pages;
             if (UISoundPlayer.instance != null)
             {
@@ -713,7 +713,7 @@ namespace ShipwrightAndTransport
                     RedrawTitle);
             });
             // The field only shows while typing.
-            ((Renderer)nameField).enabled = false;
+            nameField.enabled = false;
             title = page.Title(shown(), true);
             hint = page.Hint(HintText);
         }
@@ -729,7 +729,7 @@ namespace ShipwrightAndTransport
             title.text = editing ? NameEditor.Shown : titleText();
             if (nameField != null)
             {
-                ((Renderer)nameField).enabled = editing;
+                nameField.enabled = editing;
             }
             if (hint != null)
             {
@@ -761,12 +761,11 @@ namespace ShipwrightAndTransport
             items.Clear();
             foreach (int candidate in info.Builds)
             {
-                int each = candidate;
                 string type = ShipTypes.Name(candidate);
                 items.Add(new BoardItem
                 {
                     Text = existing != null && existing.hull == candidate ? type + "  -  ordered" : type,
-                    Clicked = delegate { confirmCancel = false; ShowOrders(each); },
+                    Clicked = delegate { confirmCancel = false; ShowOrders(candidate); },
                 });
             }
             SetTabs(BoardTab.Order);
@@ -816,14 +815,14 @@ namespace ShipwrightAndTransport
             Orders.Bill bill = Orders.BillFor(hull);
             if (Orders.Instant)
             {
-                page.Block(0.676f, 0.64f, "Build time:", "at once", "no materials needed");
-                page.Block(0.676f, 0.36f, "When it is built:", "stored here", "see the ship list");
+                page.Block(BoardPage.Left, 0.64f, "Build time:", "at once", "no materials needed");
+                page.Block(BoardPage.Left, 0.36f, "When it is built:", "stored here", "see the ship list");
             }
             else
             {
-                page.Block(0.676f, 0.64f, "Build time:", BuildTime(bill.Hours), "after all materials delivered");
-                page.Block(0.676f, 0.36f, "Bring the goods to:", "SHIPWRIGHT sign", "on the dock");
-                page.Block(0.676f, 0.08f, "When it is built:", "stored here", "see the ship list");
+                page.Block(BoardPage.Left, 0.64f, "Build time:", BuildTime(bill.Hours), "after all materials delivered");
+                page.Block(BoardPage.Left, 0.36f, "Bring the goods to:", "SHIPWRIGHT sign", "on the dock");
+                page.Block(BoardPage.Left, 0.08f, "When it is built:", "stored here", "see the ship list");
                 Table("Materials:", bill, null);
             }
             int currency = yard.region;
@@ -831,14 +830,14 @@ namespace ShipwrightAndTransport
             page.Fee("Building fee:", Money.Amount(fee), Money.Names[currency] + ", paid now");
             if (Orders.Instant)
             {
-                page.Small("Instant ships is on:", 0.676f, -0.33f, 3);
-                page.Small("no goods, no waiting.", 0.676f, -0.405f, 3);
+                page.Small("Instant ships is on:", BoardPage.Left, -0.33f, BoardPage.AnchorMiddleLeft);
+                page.Small("no goods, no waiting.", BoardPage.Left, -0.405f, BoardPage.AnchorMiddleLeft);
             }
             else
             {
-                page.Small("One order at a time.", 0.676f, -0.33f, 3);
-                page.Small("A cancelled order refunds", 0.676f, -0.405f, 3);
-                page.Small("neither coins nor goods.", 0.676f, -0.48f, 3);
+                page.Small("One order at a time.", BoardPage.Left, -0.33f, BoardPage.AnchorMiddleLeft);
+                page.Small("A cancelled order refunds", BoardPage.Left, -0.405f, BoardPage.AnchorMiddleLeft);
+                page.Small("neither coins nor goods.", BoardPage.Left, -0.48f, BoardPage.AnchorMiddleLeft);
             }
             page.MainButton("Order", delegate
             {
@@ -880,19 +879,19 @@ namespace ShipwrightAndTransport
             }, delegate (string name) { order.typed = name; });
             Orders.Bill bill = Orders.BillFor(order.hull);
             bool building = Orders.Building(order);
-            page.Block(0.676f, 0.64f, "Ordered:", "day " + order.orderedDay,
+            page.Block(BoardPage.Left, 0.64f, "Ordered:", "day " + order.orderedDay,
                 Money.Amount(order.feePaid) + " " + Money.Names[order.currency] + " paid");
             if (building)
             {
-                page.Block(0.676f, 0.36f, "Status:", "building", "all materials delivered");
-                page.Block(0.676f, 0.08f, "When it is built:", "stored here", "see the ship list");
+                page.Block(BoardPage.Left, 0.36f, "Status:", "building", "all materials delivered");
+                page.Block(BoardPage.Left, 0.08f, "When it is built:", "stored here", "see the ship list");
             }
             else
             {
                 int missing = Orders.Missing(order);
-                page.Block(0.676f, 0.36f, "Status:", "waiting for goods",
+                page.Block(BoardPage.Left, 0.36f, "Status:", "waiting for goods",
                     missing + (missing == 1 ? " good" : " goods") + " still to bring");
-                page.Block(0.676f, 0.08f, "Bring the goods to:", "SHIPWRIGHT sign", "on the dock");
+                page.Block(BoardPage.Left, 0.08f, "Bring the goods to:", "SHIPWRIGHT sign", "on the dock");
             }
             Table("Delivered:", bill, order.delivered);
             if (building)
@@ -903,8 +902,8 @@ namespace ShipwrightAndTransport
             {
                 page.Fee("Remaining time:", BuildTime(bill.Hours), null);
             }
-            page.Small("Cancelling refunds", 0.676f, -0.33f, 3);
-            page.Small("neither coins nor goods.", 0.676f, -0.405f, 3);
+            page.Small("Cancelling refunds", BoardPage.Left, -0.33f, BoardPage.AnchorMiddleLeft);
+            page.Small("neither coins nor goods.", BoardPage.Left, -0.405f, BoardPage.AnchorMiddleLeft);
             int hull = order.hull;
             BoardButton cancel = null;
             // Declared first so the closure can relabel its own button.
@@ -926,7 +925,7 @@ namespace ShipwrightAndTransport
 
         private void Table(string heading, Orders.Bill bill, int[] delivered)
         {
-            page.Text(parts.Label, heading, new Vector3(-0.08f, 0.640f, 0.648f), BoardPage.LabelScale, 3);
+            page.Text(parts.Label, heading, new Vector3(BoardPage.Right, 0.640f, 0.648f), BoardPage.LabelScale, BoardPage.AnchorMiddleLeft);
             int row = 0;
             for (int i = 0; i < Orders.Goods.Length; i++)
             {
@@ -937,10 +936,10 @@ namespace ShipwrightAndTransport
                     continue;
                 }
                 float at = 0.540f - 0.087f * row++;
-                page.Text(parts.Label, Orders.Goods[i], new Vector3(-0.08f, at, 0.648f), BoardPage.LabelScale, 3);
+                page.Text(parts.Label, Orders.Goods[i], new Vector3(BoardPage.Right, at, 0.648f), BoardPage.LabelScale, BoardPage.AnchorMiddleLeft);
                 // delivered is indexed like bill.Amounts, by goods index.
                 string cell = delivered == null ? bill.Amounts[i].ToString() : delivered[i] + " / " + bill.Amounts[i];
-                page.Text(parts.Value, cell, new Vector3(-0.62f, at, 0.648f), BoardPage.ValueScale, 5, 2);
+                page.Text(parts.Value, cell, new Vector3(BoardPage.TableAmount, at, 0.648f), BoardPage.ValueScale, BoardPage.AnchorMiddleRight, BoardPage.AlignRight);
             }
         }
 
@@ -986,7 +985,7 @@ namespace ShipwrightAndTransport
             {
                 BeginPage(delegate { ShowShips(-1); });
                 page.Title("Ship list");
-                page.Block(0.676f, 0.7f, "Your ships:", "none yet", null);
+                page.Block(BoardPage.Left, 0.7f, "Your ships:", "none yet", null);
                 return;
             }
             ShipPage(ships[selected].Key, ships[selected].Value);
@@ -1037,7 +1036,7 @@ namespace ShipwrightAndTransport
                             TripPage(transport, false);
                             return;
                         }
-                        page.Block(0.676f, 0.64f, Whereabouts.Label(where, facts), Whereabouts.Value(where, facts), null);
+                        page.Block(BoardPage.Left, 0.64f, Whereabouts.Label(where, facts), Whereabouts.Value(where, facts), null);
                         Vector3 buttonScale = new Vector3(0.7f, 0.7f, 1f);
                         page.Button("Transport", new Vector3(0.49f, -0.602f, 0.639f), buttonScale, delegate { ShowDestinations(index, null, false); });
                         if (SellsPlates)
@@ -1048,7 +1047,7 @@ namespace ShipwrightAndTransport
                     }
                 default:
                     {
-                        page.Block(0.676f, 0.64f, Whereabouts.Label(where, facts), Whereabouts.Value(where, facts), null);
+                        page.Block(BoardPage.Left, 0.64f, Whereabouts.Label(where, facts), Whereabouts.Value(where, facts), null);
                         Vector3 buttonScale = new Vector3(0.7f, 0.7f, 1f);
                         // A tow is offered only for a ship with a Boat and no transport record.
                         if (ship.Boat != null && transport == null)
@@ -1075,21 +1074,21 @@ namespace ShipwrightAndTransport
             int currency = yard.region;
             int daily = Storage.DailyFee(record, currency);
             int due = Storage.FeeDue(record, currency);
-            page.Block(0.676f, 0.64f, "Stored since:", "day " + record.dayStored, null);
-            page.Block(0.676f, 0.41f, "Storage days:", Days(Storage.Days(record)), null);
+            page.Block(BoardPage.Left, 0.64f, "Stored since:", "day " + record.dayStored, null);
+            page.Block(BoardPage.Left, 0.41f, "Storage days:", Days(Storage.Days(record)), null);
             // Whether storage is free depends on the yard in the record, not on this yard.
             if (Fees.FreeStorage(record.shipyard))
             {
-                page.Block(0.676f, 0.18f, "Storage fee:", "Free", null);
+                page.Block(BoardPage.Left, 0.18f, "Storage fee:", "Free", null);
             }
             else
             {
-                page.Block(0.676f, 0.18f, "Storage fee:", daily + " " + Money.Short[currency] + " a day", "paid when taken out");
+                page.Block(BoardPage.Left, 0.18f, "Storage fee:", daily + " " + Money.Short[currency] + " a day", "paid when taken out");
             }
-            page.Block(-0.08f, 0.640f, "To take it out:", "empty shipyard", "no other ship in it");
-            page.Text(parts.PriceLabel, "Fee due:", new Vector3(-0.08f, 0.360f, 0.6488f), new Vector3(0.010695f, 0.011960f, 0.0104f), 3);
-            page.Text(parts.Price, Money.Amount(due), new Vector3(-0.08f, 0.225f, 0.651f), new Vector3(0.016875f, 0.016875f, 0.0125f), 3);
-            page.Text(parts.Label, Money.Names[currency], new Vector3(-0.08f, 0.117f, 0.648f), new Vector3(0.007820f, 0.009775f, 0.0085f), 3);
+            page.Block(BoardPage.Right, 0.640f, "To take it out:", "empty shipyard", "no other ship in it");
+            page.Text(parts.PriceLabel, "Fee due:", new Vector3(BoardPage.Right, 0.360f, 0.6488f), new Vector3(0.010695f, 0.011960f, 0.0104f), BoardPage.AnchorMiddleLeft);
+            page.Text(parts.Price, Money.Amount(due), new Vector3(BoardPage.Right, 0.225f, 0.651f), new Vector3(0.016875f, 0.016875f, 0.0125f), BoardPage.AnchorMiddleLeft);
+            page.Text(parts.Label, Money.Names[currency], new Vector3(BoardPage.Right, 0.117f, 0.648f), new Vector3(0.007820f, 0.009775f, 0.0085f), BoardPage.AnchorMiddleLeft);
             int index = ship.Index;
             Vector3 buttonScale = new Vector3(0.700f, 0.700f, 1f);
             page.Button("Transport",
@@ -1150,13 +1149,13 @@ namespace ShipwrightAndTransport
             int due = Storage.FeeDue(record, currency);
             BeginPage(delegate { FleetPage(index, confirm); });
             page.Title("Add " + Ships.NameOf(index));
-            page.Block(0.676f, 0.7f, "Joins:", Storage.RegionNames[Storage.FleetRegion(info)] + " trade office", null);
+            page.Block(BoardPage.Left, 0.7f, "Joins:", Storage.RegionNames[Storage.FleetRegion(info)] + " trade office", null);
             string ask = due > 0 ? "Pay " + Money.Amount(due) + " and add?" : "Add the ship now?";
             // With no CopyEngine record the ship stays in storage, so the lines say so.
-            bool commercial = CopyEngine.RecordOfIndex(index) == null;
-            TextMesh warning = page.Line(0, confirm ? ask : commercial ? "Back when dismissed." : "Cannot be undone.");
-            page.Line(1, commercial ? "The ship stays" : "The ship will");
-            page.Line(2, commercial ? "in storage." : "leave storage.");
+            bool gameShip = CopyEngine.RecordOfIndex(index) == null;
+            TextMesh warning = page.Line(0, confirm ? ask : gameShip ? "Back when dismissed." : "Cannot be undone.");
+            page.Line(1, gameShip ? "The ship stays" : "The ship will");
+            page.Line(2, gameShip ? "in storage." : "leave storage.");
             page.Fee("Storage fee due:", Money.Amount(due), Money.Names[currency]);
             BoardButton main = null;
             main = page.MainButton(confirm ? "Confirm" : "Add", delegate
@@ -1176,14 +1175,14 @@ namespace ShipwrightAndTransport
                 }
                 // The fee is read again at confirm. If it has changed, the page is redrawn still
                 // in the confirm state with the new fee, and another click is needed.
-                int now = Storage.FeeDue(record, currency);
-                if (now != due)
+                int dueNow = Storage.FeeDue(record, currency);
+                if (dueNow != due)
                 {
                     Notify.Show("The price has changed.");
                     FleetPage(index, true);
                     return;
                 }
-                if (Storage.AddToFleet(info, record, currency, now))
+                if (Storage.AddToFleet(info, record, currency, dueNow))
                 {
                     ShowShips(index);
                 }
@@ -1209,9 +1208,9 @@ namespace ShipwrightAndTransport
             BeginPage(delegate { SellPage(index, confirm); });
             page.Title("Sell " + Ships.NameOf(index));
             string money = " " + Money.Short[sale.Currency];
-            page.Block(0.676f, 0.7f, "Ship:", Money.Amount(sale.Ship) + money, "80% of its value");
-            page.Block(0.676f, 0.44f, "Cargo:", Money.Amount(sale.Cargo) + money, "80% of its value");
-            page.Block(0.676f, 0.18f, "Storage fee due:", Money.Amount(sale.Due) + money, null);
+            page.Block(BoardPage.Left, 0.7f, "Ship:", Money.Amount(sale.Ship) + money, "80% of its value");
+            page.Block(BoardPage.Left, 0.44f, "Cargo:", Money.Amount(sale.Cargo) + money, "80% of its value");
+            page.Block(BoardPage.Left, 0.18f, "Storage fee due:", Money.Amount(sale.Due) + money, null);
             string ask = sale.Net >= 0
                 ? "Sell for " + Money.Amount(sale.Net) + "?"
                 : "Pay " + Money.Amount(-sale.Net) + " and sell?";
@@ -1285,17 +1284,17 @@ namespace ShipwrightAndTransport
         // A ship on its way out of or into this yard.
         private void TripPage(TransportRecord transport, bool arriving)
         {
-            page.Block(0.676f, 0.64f, "Origin port:", transport.from, null);
-            page.Block(0.676f, 0.41f, "Destination:", transport.to, null);
+            page.Block(BoardPage.Left, 0.64f, "Origin port:", transport.from, null);
+            page.Block(BoardPage.Left, 0.41f, "Destination:", transport.to, null);
             bool held = Transport.HeldUp(transport);
             if (arriving)
             {
                 // The arrival shows "held up" when Transport.HeldUp is true, instead of a day.
-                page.Block(0.676f, 0.18f, "Arrives:", held ? "held up" : "day " + GameClock.DayOf(Transport.ExpectedArrival(transport)), Fees.AtSea(transport.arriveHour - transport.departHour));
+                page.Block(BoardPage.Left, 0.18f, "Arrives:", held ? "held up" : "day " + GameClock.DayOf(Transport.ExpectedArrival(transport)), Fees.AtSea(transport.arriveHour - transport.departHour));
             }
             else
             {
-                page.Block(0.676f, 0.18f, "Leaves:", held ? "held up" : "day " + GameClock.DayOf(transport.departHour), null);
+                page.Block(BoardPage.Left, 0.18f, "Leaves:", held ? "held up" : "day " + GameClock.DayOf(transport.departHour), null);
             }
         }
 
@@ -1360,10 +1359,10 @@ namespace ShipwrightAndTransport
             // Redraws go back through ShowDestinations, which checks the record again.
             BeginPage(delegate { ShowDestinations(index, destination.Name, confirm); });
             page.Title(Ships.NameOf(index) + " to " + destination.Name);
-            page.Block(0.676f, 0.7f, "Origin port:", quote.From.Name, null);
-            page.Block(0.676f, 0.50f, "Destination:", destination.Name, null);
-            page.Block(0.676f, 0.30f, "Leaves:", "day " + GameClock.DayOf(quote.Depart), "a day to find sailors");
-            page.Block(0.676f, 0.04f, "Arrives:", "day " + GameClock.DayOf(quote.Arrive), Fees.AtSea(quote.Arrive - quote.Depart));
+            page.Block(BoardPage.Left, 0.7f, "Origin port:", quote.From.Name, null);
+            page.Block(BoardPage.Left, 0.50f, "Destination:", destination.Name, null);
+            page.Block(BoardPage.Left, 0.30f, "Leaves:", "day " + GameClock.DayOf(quote.Depart), "a day to find sailors");
+            page.Block(BoardPage.Left, 0.04f, "Arrives:", "day " + GameClock.DayOf(quote.Arrive), Fees.AtSea(quote.Arrive - quote.Depart));
             page.Line(0, "Distance: " + quote.Miles + " miles");
             page.Line(1, (quote.Sails ? "Sails at " : "Carried at ") + quote.Knots.ToString("0.0", CultureInfo.InvariantCulture) + " knots");
             string stored = Money.Amount(quote.StorageFee) + (quote.OneCurrency ? "" : " " + Money.Short[quote.StorageCurrency]);
@@ -1468,9 +1467,9 @@ namespace ShipwrightAndTransport
             Tow.Clock clock = quote.Hours;
             BeginPage(delegate { ShowTowDestinations(index, destination.Name, confirm); });
             page.Title(Ships.NameOf(index) + " to " + destination.Name);
-            page.Block(0.676f, 0.70f, "Tugboat leave:", "day " + GameClock.DayOf(clock.Depart), null);
-            page.Block(0.676f, 0.50f, "Reach ship in:", "day " + GameClock.DayOf(clock.Reach), null);
-            page.Block(0.676f, 0.30f, "Arrives:", "day " + GameClock.DayOf(clock.Arrive), "at the earliest");
+            page.Block(BoardPage.Left, 0.70f, "Tugboat leave:", "day " + GameClock.DayOf(clock.Depart), null);
+            page.Block(BoardPage.Left, 0.50f, "Reach ship in:", "day " + GameClock.DayOf(clock.Reach), null);
+            page.Block(BoardPage.Left, 0.30f, "Arrives:", "day " + GameClock.DayOf(clock.Arrive), "at the earliest");
             TextMesh tugMiles = page.Line(0, "To ship: " + Miles.Text(quote.TugMiles));
             TextMesh towMiles = page.Line(1, "Back to port: " + Miles.Text(quote.TowMiles));
             BoardPage.FitLines(tugMiles, towMiles);
@@ -1520,30 +1519,30 @@ namespace ShipwrightAndTransport
         {
             double now = GameClock.Hours;
             // A day after the tug reaches the ship.
-            double quay = tow.reachHour + 24.0;
-            page.Block(0.676f, 0.64f, "Tug from:", tow.from, null);
-            page.Block(0.676f, 0.41f, "Destination:", tow.to, null);
+            double pickupDue = tow.reachHour + Tow.WaitHours;
+            page.Block(BoardPage.Left, 0.64f, "Tug from:", tow.from, null);
+            page.Block(BoardPage.Left, 0.41f, "Destination:", tow.to, null);
             // A picked-up tow is checked first, then the tug's time before leaving, then its time
             // before reaching the ship.
             if (Tow.PickedUp(tow))
             {
-                page.Block(0.676f, 0.18f, "Arrives:", "day " + GameClock.DayOf(tow.arriveHour), "under tow");
+                page.Block(BoardPage.Left, 0.18f, "Arrives:", "day " + GameClock.DayOf(tow.arriveHour), "under tow");
             }
             else if (now < tow.departHour)
             {
-                page.Block(0.676f, 0.18f, "Tug leaves:", "day " + GameClock.DayOf(tow.departHour), "reaches the ship day " + GameClock.DayOf(tow.reachHour));
+                page.Block(BoardPage.Left, 0.18f, "Tug leaves:", "day " + GameClock.DayOf(tow.departHour), "reaches the ship day " + GameClock.DayOf(tow.reachHour));
             }
             else if (now < tow.reachHour)
             {
-                page.Block(0.676f, 0.18f, "Reaches the ship:", "day " + GameClock.DayOf(tow.reachHour), "on its way to the ship");
+                page.Block(BoardPage.Left, 0.18f, "Reaches the ship:", "day " + GameClock.DayOf(tow.reachHour), "on its way to the ship");
             }
             else
             {
-                // Past the quay hour, the tug waits until nobody is near.
-                page.Block(0.676f, 0.18f, "Tug waiting:", "at your ship", now < quay ? "takes the ship day " + GameClock.DayOf(quay) : "until nobody is near");
+                // Past the pick-up hour, the tug waits until nobody is near.
+                page.Block(BoardPage.Left, 0.18f, "Tug waiting:", "at your ship", now < pickupDue ? "takes the ship day " + GameClock.DayOf(pickupDue) : "until nobody is near");
             }
             double progress = Tow.TugProgress(now, tow.departHour, tow.reachHour, tow.pickupHour, tow.arriveHour);
-            page.TowMap(Ports.ByName(tow.from), new Vector3(tow.atX, 0f, tow.atZ), Ports.ByName(tow.to), progress, BoardPage.TripMapPlace, 0.6f);
+            page.TowMap(Ports.ByName(tow.from), new Vector3(tow.atX, 0f, tow.atZ), Ports.ByName(tow.to), progress, BoardPage.TripMapPlace, BoardPage.TripMapScale);
         }
 
         // A click on a shipyard's documents ends a plate preview; with a ship in the yard's area

@@ -37,9 +37,8 @@ namespace ShipwrightAndTransport {
             // Hidden first because Destroy only takes effect at the end of the frame, and the old
             // page must not show or take clicks meanwhile.
             foreach (Transform child in parts.PageRoot) {
-                Component component = child;
-                component.gameObject.SetActive(false);
-                UnityEngine.Object.Destroy(component.gameObject);
+                child.gameObject.SetActive(false);
+                UnityEngine.Object.Destroy(child.gameObject);
             }
             // These materials were made by MapCopy for this page and are not freed with their
             // objects, so they are destroyed here.
@@ -62,7 +61,7 @@ namespace ShipwrightAndTransport {
         }
 
         internal TextMesh Title(string text, bool hint = false) { return Text(parts.Title, text, hint ? TitleHint : TitlePlain, TitleScale, AnchorMiddleCenter, AlignCenter); }
-        internal TextMesh Hint(string text) { return Text(parts.Label, text, HintPosition, new Vector3(0.0068f, 0.0085f, 0.0085f), AnchorMiddleCenter, AlignCenter); }
+        internal TextMesh Hint(string text) { return Text(parts.Label, text, HintPosition, SmallScale, AnchorMiddleCenter, AlignCenter); }
 
         /// <summary>A value block with its label and an optional small note beneath it.</summary>
         internal void Block(float x, float y, string label, string value, string note = null) {
@@ -241,7 +240,7 @@ namespace ShipwrightAndTransport {
 
         /// <summary>The ocean map with the tow route from the yard through the ship to the
         /// destination, clipped to the map plate, and a tug marker at the given progress.</summary>
-        internal void TowMap(Port yard, Vector3 her, Port destination, double tug, Vector3? place, float scale) {
+        internal void TowMap(Port yard, Vector3 her, Port destination, double progress, Vector3? place, float scale) {
             MapFit fit = MapFit.FromPorts();
             if (fit == null || !parts.OceanMap || !yard || !destination) return;
             Vector3 start = fit.Marker(yard), ship = fit.At(her), finish = fit.Marker(destination);
@@ -278,10 +277,10 @@ namespace ShipwrightAndTransport {
                 // from the ship to the destination. For example, 1.5 puts the marker halfway from
                 // the ship to the destination. Lerp clamps, so values above 2 stay at the
                 // destination.
-                Vector3 tugAt = tug <= 1d ? Vector3.Lerp(start, ship, (float)tug) : Vector3.Lerp(ship, finish, (float)(tug - 1d));
+                Vector3 tugAt = progress <= 1d ? Vector3.Lerp(start, ship, (float)progress) : Vector3.Lerp(ship, finish, (float)(progress - 1d));
                 // A negative progress draws no tug, and neither does a position that falls off the
                 // map plate.
-                if (tug >= 0d && MapClip.Contains(tugAt, min, max)) {
+                if (progress >= 0d && MapClip.Contains(tugAt, min, max)) {
                     GameObject tugMarker = UnityEngine.Object.Instantiate(marker.gameObject, map.transform, false);
                     tugMarker.name = "shipwright tug";
                     tugMarker.SetActive(true);

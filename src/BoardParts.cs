@@ -34,21 +34,21 @@ namespace ShipwrightAndTransport
         /// Uses Unity's bool conversion, so a destroyed Root counts as gone even though the
         /// reference is still set.
         /// </summary>
-        internal bool Alive { get { return (bool)Root; } }
+        internal bool Alive { get { return Root; } }
 
         /// <summary>The clone's own child for a corner of the vanilla screen, dormant ones included.</summary>
         internal static Transform Part(Transform root, string path)
         {
             // A missing or destroyed root gives null, so nested calls like Part(Part(...), ...)
             // need no checks in between.
-            if (!(bool)root)
+            if (!root)
             {
                 return null;
             }
             // The exact path is tried first. If a part was moved, the search below still finds it
             // by name anywhere under root, inactive objects included.
             Transform exact = root.Find(path);
-            if ((bool)exact)
+            if (exact)
             {
                 return exact;
             }
@@ -68,20 +68,20 @@ namespace ShipwrightAndTransport
         {
             MissionListUI list = MissionListUI.instance;
             MissionDetailsUI details = MissionDetailsUI.instance;
-            if (!(bool)list || !(bool)details)
+            if (!list || !details)
             {
                 Log.Error("Board: the vanilla mission board was not found.");
                 return null;
             }
-            Transform world = list.transform;
+            Transform vanilla = list.transform;
             BoardParts board = new BoardParts();
             try
             {
                 // Materials and maps are read from the vanilla objects, not from the copy. The
                 // copy then has its buttons stripped and its extra children dropped.
-                board.ReadVanilla(world, details);
+                board.ReadVanilla(vanilla, details);
                 // Falls back to the list's own parent when no anchor is found.
-                board.Copy(world, GameAccess.MissionBoardAnchor(list) ?? world.parent);
+                board.Copy(vanilla, GameAccess.MissionBoardAnchor(list) ?? vanilla.parent);
                 board.Wire();
                 return board;
             }
@@ -90,7 +90,7 @@ namespace ShipwrightAndTransport
                 Log.Error("Board: building it failed: " + ex);
                 // Anything thrown here means a half-built copy. It is destroyed, so no partial
                 // board stays in the scene.
-                if ((bool)board.Root)
+                if (board.Root)
                 {
                     UnityEngine.Object.Destroy(board.Root);
                 }
@@ -104,28 +104,28 @@ namespace ShipwrightAndTransport
             // Part returns null on a miss, so this chain cannot throw. Lit and Dark then stay null
             // and the name search below fills them.
             Transform bg = Part(Part(vanilla, "current mission buttons/page buttons/mission button (world"), "bg+trigger");
-            GPButtonMissionListWorld row = (bool)bg ? bg.GetComponent<GPButtonMissionListWorld>() : null;
-            Lit = (bool)row ? row.activeMat : null;
-            Dark = (bool)row ? row.inactiveMat : null;
+            GPButtonMissionListWorld row = bg ? bg.GetComponent<GPButtonMissionListWorld>() : null;
+            Lit = row ? row.activeMat : null;
+            Dark = row ? row.inactiveMat : null;
             Transform accept = Part(Part(Part(vanilla, "mission_details_UI_bg/details UI"), "accept/cancel button"), "bg (mission count)");
-            Medium = (bool)accept ? accept.GetComponent<Renderer>().sharedMaterial : null;
+            Medium = accept ? accept.GetComponent<Renderer>().sharedMaterial : null;
             // Fills only slots still empty after reading the vanilla buttons. The else-if chain
             // gives each loaded material at most one slot. A slot with no match stays null.
             foreach (Material loaded in UnityEngine.Resources.FindObjectsOfTypeAll<Material>())
             {
-                if (!(bool)loaded)
+                if (!loaded)
                 {
                     continue;
                 }
-                if (!(bool)Lit && loaded.name == "notification_UI_Lit")
+                if (!Lit && loaded.name == "notification_UI_Lit")
                 {
                     Lit = loaded;
                 }
-                else if (!(bool)Medium && loaded.name == "notification_UI_Lit Medium")
+                else if (!Medium && loaded.name == "notification_UI_Lit Medium")
                 {
                     Medium = loaded;
                 }
-                else if (!(bool)Dark && loaded.name == "notification_UI_Lit Dark")
+                else if (!Dark && loaded.name == "notification_UI_Lit Dark")
                 {
                     Dark = loaded;
                 }
@@ -153,7 +153,7 @@ namespace ShipwrightAndTransport
             foreach (string path in Copied)
             {
                 Transform part = Part(vanilla, path);
-                if (!(bool)part)
+                if (!part)
                 {
                     // Caught in Build, which destroys Root.
                     throw new InvalidOperationException("mission UI/" + path + " is missing");
@@ -177,8 +177,7 @@ namespace ShipwrightAndTransport
                 }
             }
 
-            Transform list = Part(Root.transform, "current mission buttons");
-            RestoreList(list);
+            RestoreList(Part(Root.transform, "current mission buttons"));
         }
 
         /// <summary>
@@ -209,7 +208,7 @@ namespace ShipwrightAndTransport
         private static void RestoreList(Transform list)
         {
             Transform page = Part(list, "page buttons");
-            if (!(bool)page)
+            if (!page)
             {
                 throw new InvalidOperationException("a mission board button is missing");
             }
@@ -219,7 +218,7 @@ namespace ShipwrightAndTransport
             foreach (string path in PageParts)
             {
                 Transform part = Part(list, path);
-                if ((bool)part && part.parent != page)
+                if (part && part.parent != page)
                 {
                     Log.Info("Board: the mission board's \"" + path + "\" was moved by another mod; the copy puts it back.");
                     part.SetParent(page, true);
@@ -245,15 +244,15 @@ namespace ShipwrightAndTransport
             List = Part(Root.transform, "current mission buttons");
 
             Transform source = Part(List, "mission button (4)");
-            if (!(bool)source)
+            if (!source)
             {
                 throw new InvalidOperationException("a mission board button is missing");
             }
             // The sixth row is cloned from "mission button (4)" and placed one RowStep lower in
             // local space. Rows 0 to 5 then exist.
-            GameObject fifth = UnityEngine.Object.Instantiate(source.gameObject, List, false);
-            fifth.name = "mission button (5)";
-            fifth.transform.localPosition = source.localPosition - new Vector3(0f, RowStep, 0f);
+            GameObject sixth = UnityEngine.Object.Instantiate(source.gameObject, List, false);
+            sixth.name = "mission button (5)";
+            sixth.transform.localPosition = source.localPosition - new Vector3(0f, RowStep, 0f);
 
             for (int i = 0; i < Rows.Length; i++)
             {
@@ -312,15 +311,15 @@ namespace ShipwrightAndTransport
                     case "static text":
                         // Several children share the name "static text", so the label is told
                         // apart by its vanilla wording.
-                        if ((bool)text && text.text == "Origin port:") { Label = child.gameObject; }
-                        else if ((bool)text && text.text == "Reward:") { PriceLabel = child.gameObject; }
+                        if (text && text.text == "Origin port:") { Label = child.gameObject; }
+                        else if (text && text.text == "Reward:") { PriceLabel = child.gameObject; }
                         break;
                 }
                 child.gameObject.SetActive(false);
             }
             // Coords is left out of this check and may stay null. The check throws to Build, which
             // destroys the copy.
-            if (!(bool)Title || !(bool)Label || !(bool)Value || !(bool)PriceLabel || !(bool)Price || !(bool)Note || !(bool)Accept || !(bool)Map)
+            if (!Title || !Label || !Value || !PriceLabel || !Price || !Note || !Accept || !Map)
             {
                 throw new InvalidOperationException("details UI has changed");
             }
@@ -333,7 +332,7 @@ namespace ShipwrightAndTransport
         /// <summary>One of the cloned board buttons, clickable.</summary>
         private static BoardRow Row(Transform root)
         {
-            if (!(bool)root)
+            if (!root)
             {
                 throw new InvalidOperationException("a mission board button is missing");
             }
@@ -341,18 +340,18 @@ namespace ShipwrightAndTransport
             // keeps a default TextScale.
             Transform plate = root.Find("bg+trigger");
             Transform text = root.Find("text");
-            BoardRow rv = new BoardRow
+            BoardRow row = new BoardRow
             {
                 Root = root.gameObject,
                 Button = plate.gameObject.AddComponent<BoardButton>(),
                 Plate = plate.GetComponent<MeshRenderer>(),
-                Text = (bool)text ? text.GetComponent<TextMesh>() : null,
+                Text = text ? text.GetComponent<TextMesh>() : null,
             };
-            if ((bool)rv.Text)
+            if (row.Text)
             {
-                rv.TextScale = rv.Text.transform.localScale;
+                row.TextScale = row.Text.transform.localScale;
             }
-            return rv;
+            return row;
         }
     }
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace ShipwrightAndTransport
 {
     /// <summary>
-    /// Naming a ship: the text field that <see cref="BoardLogic"/> puts up, and the keyboard
+    /// Naming a ship: the text field that <see cref="Board"/> puts up, and the keyboard
     /// taken away while it has one. Both halves live in this one file, since the key patches
     /// are how the field keeps the game from reacting to the same keys.
     /// </summary>
@@ -55,15 +55,15 @@ namespace ShipwrightAndTransport
             // The field is closed and the callbacks cleared before saving. A save callback that
             // opens or commits a field then sees a closed one.
             Typing = false;
-            Action<string> done = save;
-            Action redo = redraw;
+            Action<string> onSave = save;
+            Action onRedraw = redraw;
             save = null;
             redraw = null;
             try
             {
-                if (done != null)
+                if (onSave != null)
                 {
-                    done(ShipNames.Clean(buffer));
+                    onSave(ShipNames.Clean(buffer));
                 }
             }
             catch (Exception ex)
@@ -71,9 +71,9 @@ namespace ShipwrightAndTransport
                 // A failing save is logged, and the redraw below still runs.
                 Log.Error("Saving the name failed: " + ex);
             }
-            if (redo != null)
+            if (onRedraw != null)
             {
-                redo();
+                onRedraw();
             }
         }
 
@@ -85,12 +85,12 @@ namespace ShipwrightAndTransport
             }
             // The typed buffer is dropped unsaved. Begin overwrites it next time.
             Typing = false;
-            Action redo = redraw;
+            Action onRedraw = redraw;
             save = null;
             redraw = null;
-            if (redo != null)
+            if (onRedraw != null)
             {
-                redo();
+                onRedraw();
             }
         }
 
@@ -128,7 +128,7 @@ namespace ShipwrightAndTransport
                         Commit();
                         return;
                     }
-                    else if (ShipNames.Allowed(c) && buffer.Length < 16)
+                    else if (ShipNames.Allowed(c) && buffer.Length < ShipNames.MaxLength)
                     {
                         buffer += c;
                     }

@@ -156,8 +156,8 @@ namespace ShipwrightAndTransport
             }
             if (clicked != null)
             {
-                MenuButton menu = part.AddComponent<MenuButton>();
-                menu.Clicked = clicked;
+                MenuButton menuButton = part.AddComponent<MenuButton>();
+                menuButton.Clicked = clicked;
             }
             // The source may be inactive, so the clone is switched on here.
             part.SetActive(true);
