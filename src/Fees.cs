@@ -31,7 +31,8 @@ namespace ShipwrightAndTransport
         internal const float OtherYardPerMetre = 0.8f;
 
         /// <summary>
-        /// Towing uses this rate through TugFee, with no cargo share added.
+        /// Towing uses this rate: the tug's leg through TugFee, with no cargo share added, and the
+        /// tow leg through TransportFee.
         /// </summary>
         internal const float TowPerMetre = 1f;
 
